@@ -1,0 +1,11 @@
+namespace ColonyAddonCreator {
+    /// <summary>
+    /// Issue severity; Error is the default value, as it is zero.
+    /// </summary>
+    public enum IssueLevel { Error, Warning, Tip }
+
+    /// <summary>
+    /// Which network a receptacle optionally accepts.
+    /// </summary>
+    public enum Network { Cable, Wire }
+}
