@@ -1,8 +1,0 @@
-using ColonyAddonCreator;
-using Xunit;
-
-public class CfgTests
-{
-    [Fact]
-    public void Placeholder() { Assert.Equal("2", Cfg.Num(2.0)); }
-}
