@@ -201,8 +201,8 @@ namespace ColonyAddonCreator
             if (!KspFound || string.IsNullOrEmpty(path)) return false;
             // Both paths end in a separator, so a sibling such as "GameData2" does not count as
             // inside. The test ignores case.
-            string full = Path.GetFullPath(path).TrimEnd('\\') + "\\";
-            return full.StartsWith(Path.GetFullPath(GameDataPath).TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase);
+            string full = Path.GetFullPath(path).TrimEnd('\\', '/') + "/";
+            return full.StartsWith(Path.GetFullPath(GameDataPath).TrimEnd('\\', '/') + "/", StringComparison.OrdinalIgnoreCase);
         }
 
         private static string FolderName(string projectFolder)
@@ -316,7 +316,7 @@ namespace ColonyAddonCreator
                 if (extensions.Contains(ext))
                 {
                     // Example: folder C:\Mods\Bob with file Parts\hull.mu gives "Bob/Parts/hull".
-                    string rel = path.Substring(p.FolderPath.TrimEnd('\\').Length).TrimStart('\\').Replace('\\', '/');
+                    string rel = path.Substring(p.FolderPath.TrimEnd('\\').Length).TrimStart('\\', '/').Replace('\\', '/');
                     list.Add(p.FolderName + "/" + rel.Substring(0, rel.Length - ext.Length));
                 }
             }
