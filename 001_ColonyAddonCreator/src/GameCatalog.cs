@@ -201,8 +201,8 @@ namespace ColonyAddonCreator
             if (!KspFound || string.IsNullOrEmpty(path)) return false;
             // Both paths end in a separator, so a sibling such as "GameData2" does not count as
             // inside. The test ignores case.
-            string full = Path.GetFullPath(path).TrimEnd('\\', '/') + "/";
-            return full.StartsWith(Path.GetFullPath(GameDataPath).TrimEnd('\\', '/') + "/", StringComparison.OrdinalIgnoreCase);
+            string full = Path.GetFullPath(path).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            return full.StartsWith(Path.GetFullPath(GameDataPath).TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string FolderName(string projectFolder)
