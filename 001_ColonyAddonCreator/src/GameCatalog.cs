@@ -316,7 +316,7 @@ namespace ColonyAddonCreator
                 if (extensions.Contains(ext))
                 {
                     // Example: folder C:\Mods\Bob with file Parts\hull.mu gives "Bob/Parts/hull".
-                    string rel = path.Substring(p.FolderPath.TrimEnd('\\').Length).TrimStart('\\').Replace('\\', '/');
+                    string rel = path.Substring(p.FolderPath.TrimEnd('\\').Length).TrimStart('\\', '/').Replace('\\', '/');
                     list.Add(p.FolderName + "/" + rel.Substring(0, rel.Length - ext.Length));
                 }
             }
