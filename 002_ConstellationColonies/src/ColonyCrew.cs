@@ -56,9 +56,10 @@ namespace ConstellationColonies
         // Drops colonist records for kerbals that no longer exist. Nothing
         // should remove one except moving him or removing his habitat; this is
         // the safety net, and every removal says so.
-        public static void KeepAssigned(ColonyScenario scenario)
+        public static bool KeepAssigned(ColonyScenario scenario)
         {
-            if (HighLogic.CurrentGame == null || HighLogic.CurrentGame.CrewRoster == null) return;
+            bool removed = false;
+            if (HighLogic.CurrentGame == null || HighLogic.CurrentGame.CrewRoster == null) return false;
             var roster = HighLogic.CurrentGame.CrewRoster;
             // The loop walks backwards so RemoveAt does not skip the next record. A dead kerbal
             // counts as gone.
@@ -71,6 +72,7 @@ namespace ConstellationColonies
                         UnityEngine.Debug.Log("[ConstellationColonies] " + o.Crew[i] +
                             " is no longer in the roster; removed from the colony.");
                         o.Crew.RemoveAt(i);
+                        removed = true;
                     }
                     else
                     {
@@ -79,6 +81,14 @@ namespace ConstellationColonies
                         k.rosterStatus = ProtoCrewMember.RosterStatus.Assigned;
                     }
                 }
+            return removed;
+        }
+
+        // The crew lists live on the OBJECT nodes, so a change takes effect when the pickers
+        // refresh and the scenario is next saved.
+        public static void Flush(ColonyScenario scenario)
+        {
+            scenario.ObjectsVersion++;
         }
 
         // The colony whose site a landed vessel is on, or null.

@@ -244,7 +244,7 @@ namespace ConstellationColonies
                 {
                     var mode = l.ModeFor(r.Name);
                     var pool = e.PoolOf(r.Name);
-                    if (mode == TransferMode.None || pool == null)
+                    if (mode == TransferMode.Hold || pool == null)
                     {
                         continue;
                     }

@@ -4,18 +4,6 @@ using UnityEngine;
 
 namespace ConstellationColonies
 {
-    // A cable or wire between two objects.
-    public enum LinkKind { Cable, Wire }
-
-    // What a connection does with the resources it joins.
-    public enum TransferMode
-    {
-        Off,
-        OneWay,     // from A into B, when connected
-        TwoWay,     // both ways, when connected
-        Always,
-    }
-
     /// <summary>
     /// Only Id, ColonyId, Kind, A, B and Modes are saved. The NonSerialized fields start fresh
     /// after every load.

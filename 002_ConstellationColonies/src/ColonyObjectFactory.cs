@@ -12,6 +12,13 @@ namespace ConstellationColonies
         public PlacedObjectData Data;
     }
 
+    /// <summary>Raycast layer masks.</summary>
+    public static class ColonyPhysics
+    {
+        /// <summary>The local-scenery layer, where placed objects and the ground are.</summary>
+        public const int Layer = 1 << ColonyObjectFactory.LocalSceneryLayer;
+    }
+
     /// <summary>
     /// Creates the Unity objects for things you place in the world: flat plates, boxes, cylinders and balls.
     /// Plates are made lying flat on the ground and stay put like everything else. Every object is on the

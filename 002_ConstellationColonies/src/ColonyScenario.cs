@@ -235,6 +235,14 @@ namespace ConstellationColonies
             }
         }
 
+        /// <summary>The altitude of a colony's site: its stored Altitude, which the terrain gave when it was founded;
+        /// over an ocean, unless allowNegative, no lower than sea level.</summary>
+        public double TrustedAltitude(ColonyData colony, bool allowNegative)
+        {
+            CelestialBody body = FlightGlobals.GetBodyByName(colony.Body);
+            return !allowNegative && body != null && body.ocean && colony.Altitude < 0d ? 0d : colony.Altitude;
+        }
+
         public ColonyData FindColonyAt(CelestialBody body, double lat, double lon)
         {
             foreach (ColonyData colony in Colonies)

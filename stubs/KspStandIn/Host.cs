@@ -1,0 +1,149 @@
+// A stand-in's hooks for the host runner: what the last frame drew, and the player's input for the next one.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+namespace KspStandIn
+{
+    public enum GuiKind { Window, Label, Button, Toggle, TextField, Box, Texture, Slider, Toolbar }
+
+    /// <summary>One thing a frame drew: Rect in screen coordinates (y down), Value the toggle state, field text or slider value.</summary>
+    public class GuiItem
+    {
+        public GuiKind Kind;
+        public string Text = "", Tooltip = "", Value, Window;
+        public Rect Rect;
+        public bool Enabled = true;
+        public override string ToString() =>
+            Kind + " \"" + Text + "\"" + (Value != null ? " = " + Value : "") + (Enabled ? "" : " (disabled)") + (Window != null ? " in \"" + Window + "\"" : "") + " " + Rect;
+    }
+
+    public static class GuiRecord
+    {
+        static List<GuiItem> building = new List<GuiItem>();
+        /// <summary>What the last frame's Repaint pass drew, in drawing order.</summary>
+        public static IReadOnlyList<GuiItem> Items { get; private set; } = new List<GuiItem>();
+        internal static void Begin() { building = new List<GuiItem>(); }
+        internal static void Add(GuiItem item) { building.Add(item); }
+        internal static void End() { Items = building; }
+    }
+
+    /// <summary>The player's input, set by the runner before a frame; it acts in the next frame and is then cleared.</summary>
+    public static class HostInput
+    {
+        internal static Vector2 mouse = new Vector2(960, 540), downAt;
+        static Vector2 lastMouse = new Vector2(960, 540);
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> keysThisFrame = new HashSet<KeyCode>(), mouseHeld = new HashSet<KeyCode>();
+        static readonly List<Event> pending = new List<Event>();
+        static string click, typeTarget, typeText;
+        internal static float wheel;
+
+        /// <summary>Whether the last frame's click reached something.</summary>
+        public static bool ClickTaken { get; private set; }
+
+        /// <summary>
+        /// Clicks the first button, toggle, toolbar cell, launcher button, dialog button or cheat row whose text or
+        /// tooltip is text, in the next frame. Returns whether the last frame drew such a thing.
+        /// </summary>
+        public static bool Click(string text)
+        {
+            click = text;
+            pending.Add(new Event { type = EventType.MouseUp, byText = true, mousePosition = mouse });
+            return GuiRecord.Items.Any(i => i.Kind != GuiKind.Label && i.Kind != GuiKind.Window && i.Kind != GuiKind.Texture && (i.Text == text || i.Tooltip == text));
+        }
+
+        /// <summary>The next text field named target (GUI.SetNextControlName), or drawn right after a label target, or holding target, gets text.</summary>
+        public static void Type(string target, string text) { typeTarget = target; typeText = text; }
+
+        public static void Key(KeyCode key, bool shift = false, bool ctrl = false, bool alt = false)
+        {
+            keysThisFrame.Add(key);
+            if (shift) keysThisFrame.Add(KeyCode.LeftShift);
+            if (ctrl) keysThisFrame.Add(KeyCode.LeftControl);
+            if (alt) keysThisFrame.Add(KeyCode.LeftAlt);
+            pending.Add(new Event { type = EventType.KeyDown, keyCode = key, shift = shift, control = ctrl, alt = alt, mousePosition = mouse });
+        }
+
+        /// <summary>Moves the mouse to a screen point (GUI coordinates, y down); with a button held it drags.</summary>
+        public static void MouseTo(float x, float y)
+        {
+            mouse = new Vector2(x, y);
+            if (mouseHeld.Count > 0)
+                pending.Add(new Event { type = EventType.MouseDrag, button = mouseHeld.Min() - KeyCode.Mouse0, mousePosition = mouse, delta = mouse - lastMouse });
+            lastMouse = mouse;
+        }
+
+        public static void MouseDown(int button = 0)
+        {
+            mouseHeld.Add(KeyCode.Mouse0 + button);
+            down.Add(KeyCode.Mouse0 + button);
+            downAt = mouse;
+            pending.Add(new Event { type = EventType.MouseDown, button = button, mousePosition = mouse });
+        }
+
+        public static void MouseUp(int button = 0)
+        {
+            mouseHeld.Remove(KeyCode.Mouse0 + button);
+            up.Add(KeyCode.Mouse0 + button);
+            pending.Add(new Event { type = EventType.MouseUp, button = button, mousePosition = mouse });
+        }
+
+        public static void Scroll(float delta)
+        {
+            wheel = -delta / 20f;
+            pending.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, delta), mousePosition = mouse });
+        }
+
+        internal static void BeginFrame()
+        {
+            ClickTaken = false;
+            foreach (KeyCode k in keysThisFrame) if (k < KeyCode.Mouse0) down.Add(k);
+            held.Clear();
+            held.UnionWith(keysThisFrame);
+            held.UnionWith(mouseHeld);
+        }
+
+        internal static IEnumerable<Event> Events() => pending.ToList();
+
+        internal static void PassDone(Event e)
+        {
+            if (e.byText && click != null && KspUiRecord.Click(click)) { click = null; ClickTaken = true; }
+        }
+
+        internal static void EndFrame()
+        {
+            pending.Clear();
+            keysThisFrame.Clear();
+            down.Clear();
+            up.Clear();
+            click = null;
+            typeTarget = null;
+            wheel = 0;
+        }
+
+        internal static bool TakeClick(GUIContent c)
+        {
+            if (click == null || c == null || (c.text != click && c.tooltip != click)) return false;
+            click = null;
+            ClickTaken = true;
+            return true;
+        }
+
+        internal static bool TakeClick(string text)
+        {
+            if (click == null || text != click) return false;
+            click = null;
+            ClickTaken = true;
+            return true;
+        }
+
+        internal static string TakeTyping(string name, string label, string text)
+        {
+            if (typeTarget == null || (typeTarget != name && typeTarget != label && typeTarget != text)) return null;
+            typeTarget = null;
+            return typeText;
+        }
+    }
+}
