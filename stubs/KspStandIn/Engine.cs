@@ -169,6 +169,7 @@ namespace KspStandIn
             Time.unscaledTime += dt;
             Time.realtimeSinceStartup += dt;
             Time.frameCount++;
+            Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + dt);
             HostInput.BeginFrame();
             foreach (MonoBehaviour b in Live())
                 if (!b.started && !b.destroyed) { b.started = true; Send(b, "Start"); }

@@ -50,11 +50,7 @@ public static class HighLogic
     public static GUISkin UISkin => Skin;
     /// <summary>Set when the game asks for another scene (FlightDriver, LoadScene); the host runner switches to it.</summary>
     public static GameScenes? RequestedScene;
-    public static void LoadScene(GameScenes scene)
-    {
-        GameEvents.onGameSceneLoadRequested.Fire(scene);
-        RequestedScene = scene;
-    }
+    public static void LoadScene(GameScenes scene) { RequestedScene = scene; }
 }
 
 public class GameParameters

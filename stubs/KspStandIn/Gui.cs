@@ -131,7 +131,6 @@ namespace UnityEngine
             horizontalScrollbar = GUIStyle.Named("horizontalscrollbar", 0, 0), horizontalScrollbarThumb = GUIStyle.Named("horizontalscrollbarthumb", 0, 0),
             verticalScrollbar = GUIStyle.Named("verticalscrollbar", 0, 0), verticalScrollbarThumb = GUIStyle.Named("verticalscrollbarthumb", 0, 0),
             scrollView = GUIStyle.Named("scrollview", 0, 0);
-        internal GUISkin Copy() => (GUISkin)MemberwiseClone();
     }
 
     public class ExitGUIException : Exception { }

@@ -1,11 +1,119 @@
 // A stand-in's hooks for the host runner: what the last frame drew, and the player's input for the next one.
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using KSP.UI.Screens;
 using UnityEngine;
 
 namespace KspStandIn
 {
+    /// <summary>What the host runner calls to load the game and move between scenes.</summary>
+    public static class Host
+    {
+        /// <summary>
+        /// Reads GameData folders (the first one's parent is the game folder, KSPUtil.ApplicationRootPath): every .cfg into
+        /// GameDatabase, PART nodes into PartLoader, RESOURCE_DEFINITION nodes into PartResourceLibrary; makes the worlds.
+        /// </summary>
+        public static void LoadGameData(params string[] gameDataFolders)
+        {
+            KSPUtil.ApplicationRootPath = Path.GetFullPath(Path.Combine(gameDataFolders[0], "..")).TrimEnd('/', '\\') + "/";
+            GameDatabase.Instance = new GameDatabase(gameDataFolders);
+            PartResourceLibrary.Load(GameDatabase.Instance);
+            PartLoader.Load(GameDatabase.Instance);
+            FlightGlobals.MakeBodies();
+        }
+
+        /// <summary>Reads a .sfs save (its GAME node) into HighLogic.CurrentGame.</summary>
+        public static Game LoadGame(string sfsPath)
+        {
+            FlightGlobals.MakeBodies();
+            HighLogic.SaveFolder = Path.GetFileName(Path.GetDirectoryName(Path.GetFullPath(sfsPath)));
+            return HighLogic.CurrentGame = new Game(ConfigNode.Load(sfsPath).GetNode("GAME"));
+        }
+
+        /// <summary>Writes HighLogic.CurrentGame as a .sfs save; live scenario modules write their nodes (OnSave) first.</summary>
+        public static void SaveGame(string sfsPath)
+        {
+            var root = new ConfigNode();
+            root.AddNode(HighLogic.CurrentGame.Save());
+            root.Save(sfsPath);
+        }
+
+        /// <summary>
+        /// Leaves the scene (scenario modules saved into the game, vessels backed up, scene objects destroyed) and
+        /// enters another: the toolbar, cameras, and in flight the vessels on the active vessel's body, loaded.
+        /// The runner then adds the scene's addons and scenario modules (AddAddon, AddScenario) and runs frames.
+        /// </summary>
+        public static void EnterScene(GameScenes scene)
+        {
+            Game game = HighLogic.CurrentGame;
+            GameEvents.onGameSceneLoadRequested.Fire(scene);
+            if (game != null)
+            {
+                foreach (ScenarioModule m in UnityEngine.Object.FindObjectsOfType<ScenarioModule>()) game.SaveScenario(m);
+                foreach (Vessel v in FlightGlobals.Vessels) v.BackupVessel();
+            }
+            Engine.DestroyScene();
+            FlightGlobals.Vessels.Clear();
+            FlightGlobals.ActiveVessel = null;
+            FlightGlobals.ready = false;
+            PopupDialog.open.Clear();
+            MapView.MapIsEnabled = false;
+            HighLogic.RequestedScene = null;
+            HighLogic.LoadedScene = scene;
+            new GameObject("ApplicationLauncher").AddComponent<ApplicationLauncher>();
+            if (scene == GameScenes.FLIGHT && game != null && game.flightState.protoVessels.Count > 0)
+            {
+                var list = game.flightState.protoVessels;
+                ProtoVessel active = list[Math.Max(0, Math.Min(game.flightState.activeVesselIdx, list.Count - 1))];
+                FlightGlobals.ActiveVessel = active.Load();
+                foreach (ProtoVessel pv in list.Where(p => p.referenceBody == active.referenceBody).ToList()) pv.Load();
+                FlightGlobals.fetch.gameObject.AddComponent<FlightCamera>();
+                FlightCamera.fetch = FlightGlobals.fetch.GetComponent<FlightCamera>();
+                FlightCamera.fetch.mainCamera = Camera.main = new GameObject("FlightCamera").AddComponent<Camera>();
+                FlightCamera.fetch.SetTargetVessel(FlightGlobals.ActiveVessel);
+                Vessel a = FlightGlobals.ActiveVessel;
+                LookDown(a.mainBody, a.latitude, a.longitude, a.altitude + 200);
+                FlightGlobals.ready = true;
+            }
+            FlightGlobals.PlaceBodies();
+            if (scene == GameScenes.FLIGHT || scene == GameScenes.TRACKSTATION)
+            {
+                PlanetariumCamera.Camera = new GameObject("PlanetariumCamera").AddComponent<Camera>();
+                PlanetariumCamera.fetch = PlanetariumCamera.Camera.gameObject.AddComponent<PlanetariumCamera>();
+                CelestialBody b = FlightGlobals.currentMainBody ?? FlightGlobals.GetHomeBody();
+                Vessel a = FlightGlobals.ActiveVessel;
+                Vector3 n = a != null ? (Vector3)b.GetSurfaceNVector(a.latitude, a.longitude) : Vector3.right;
+                Transform t = PlanetariumCamera.Camera.transform;
+                t.position = b.scaledBody.transform.position + n * (float)(4 * b.Radius / ScaledSpace.ScaleFactor);
+                t.rotation = Quaternion.LookRotation(-n, Math.Abs(n.y) > 0.99f ? Vector3.forward : Vector3.up);
+            }
+        }
+
+        /// <summary>Adds a [KSPAddon] class on its own object.</summary>
+        public static MonoBehaviour AddAddon(Type addon) => (MonoBehaviour)new GameObject(addon.Name).AddComponent(addon);
+
+        /// <summary>Adds a scenario module and loads it from the game's SCENARIO node of its name (an empty node in a new game).</summary>
+        public static ScenarioModule AddScenario(Type module)
+        {
+            Game game = HighLogic.CurrentGame;
+            ProtoScenarioModule p = game?.scenarios.FirstOrDefault(s => s.moduleName == module.Name);
+            var m = (ScenarioModule)new GameObject(module.Name).AddComponent(module);
+            m.Load(p?.node ?? new ConfigNode("SCENARIO"));
+            return m;
+        }
+
+        /// <summary>Puts the flight camera straight above a surface point, looking down, north at the top of the screen.</summary>
+        public static void LookDown(CelestialBody body, double lat, double lon, double alt)
+        {
+            Transform t = Camera.main.transform;
+            Vector3 up = (Vector3)body.GetSurfaceNVector(lat, lon);
+            Vector3 north = ((Vector3)(body.GetWorldSurfacePosition(Math.Min(lat + 0.01, 89.99), lon, alt) - body.GetWorldSurfacePosition(lat, lon, alt))).normalized;
+            t.SetPositionAndRotation(body.GetWorldSurfacePosition(lat, lon, alt), Quaternion.LookRotation(-up, north));
+        }
+    }
+
     public enum GuiKind { Window, Label, Button, Toggle, TextField, Box, Texture, Slider, Toolbar }
 
     /// <summary>One thing a frame drew: Rect in screen coordinates (y down), Value the toggle state, field text or slider value.</summary>

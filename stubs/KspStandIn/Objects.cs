@@ -41,6 +41,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
+            if (src == null) return (T)original.MemberwiseClone();
             var map = new Dictionary<Object, Object>();
             GameObject copy = Engine.Clone(src, map);
             copy.name = src.name + "(Clone)";
