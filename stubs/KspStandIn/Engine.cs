@@ -14,6 +14,7 @@ namespace KspStandIn
         /// <summary>The scene's root objects, in sibling order.</summary>
         internal static readonly List<GameObject> Roots = new List<GameObject>();
         internal static readonly List<Object> Doomed = new List<Object>();
+        static readonly HashSet<GameObject> dying = new HashSet<GameObject>();
         static readonly Dictionary<string, MethodInfo> messages = new Dictionary<string, MethodInfo>();
 
         /// <summary>Runs a private or public Unity message (Awake, Start, Update ...) if the behaviour's type has one.</summary>
@@ -117,14 +118,17 @@ namespace KspStandIn
             if (o == null) return;
             if (o is GameObject go)
             {
+                if (!dying.Add(go)) return;
                 foreach (Transform child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (Component c in go.components.ToList()) DestroyNow(c);
+                foreach (Component c in go.components.Where(c => !(c is Transform)).ToList()) DestroyNow(c);
                 if (go.transform.parent != null) go.transform.parent.children.Remove(go.transform);
                 Roots.Remove(go);
+                go.transform.destroyed = true;
+                dying.Remove(go);
             }
             else if (o is Component c)
             {
-                if (c is Transform && !c.gameObject.destroyed) { DestroyNow(c.gameObject); return; }
+                if (c is Transform) { DestroyNow(c.gameObject); return; }
                 if (c is MonoBehaviour b && b.awoken) Send(b, "OnDestroy");
                 c.gameObject.components.Remove(c);
             }

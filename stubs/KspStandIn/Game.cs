@@ -152,6 +152,8 @@ public class Game
         string name = m.GetType().Name;
         ProtoScenarioModule p = scenarios.FirstOrDefault(s => s.moduleName == name);
         if (p == null) scenarios.Add(p = new ProtoScenarioModule { moduleName = name });
+        var attr = (KSPScenario)Attribute.GetCustomAttribute(m.GetType(), typeof(KSPScenario));
+        if (p.targetScenes.Count == 0 && attr != null) p.targetScenes.AddRange(attr.tgtScenes);
         var node = new ConfigNode("SCENARIO");
         node.AddValue("name", name);
         node.AddValue("scene", string.Join(", ", p.targetScenes.Select(s => ((int)s).ToString())));
