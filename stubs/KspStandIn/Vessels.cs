@@ -6,7 +6,7 @@ using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
-/// <summary>A smooth sphere; its frame is not rotated, the world origin is the centre of the active vessel's body.</summary>
+/// <summary>A smooth sphere (a SphereCollider on the local-scenery layer 15); its frame is not rotated, the world origin is the centre of the active vessel's body.</summary>
 public class CelestialBody : MonoBehaviour
 {
     public string bodyName = "";
@@ -101,6 +101,8 @@ public class FlightGlobals : MonoBehaviour
     {
         var go = new GameObject(name);
         go.transform.SetParent(root.transform, false);
+        go.layer = 15;
+        go.AddComponent<SphereCollider>().radius = radius;
         CelestialBody b = go.AddComponent<CelestialBody>();
         b.bodyName = name; b.Radius = radius; b.gravParameter = mu; b.rotationPeriod = spin; b.referenceBody = parent ?? b;
         b.universe = parent == null ? Vector3d.zero : parent.universe + new Vector3d(sma, 0, 0);
