@@ -411,20 +411,24 @@ namespace UnityEngine
             if (g.scroll) { g.view = r; inner = new Rect(g.pad.left, g.pad.top, inner.width - g.pad.horizontal, inner.height - g.pad.vertical); }
             float used = g.items.Sum(c => g.horizontal ? c.w : c.h) + Spacing * Math.Max(0, g.items.Count - 1);
             int stretchers = g.items.Count(c => g.horizontal ? c.expW : c.expH);
-            float extra = stretchers > 0 ? Math.Max(0, (g.horizontal ? inner.width : inner.height) - used) / stretchers : 0;
+            float room = (g.horizontal ? inner.width : inner.height) - used;
+            float extra = stretchers > 0 ? Math.Max(0, room) / stretchers : 0;
+            // A row too wide for its group narrows the items that have no fixed width, in proportion.
+            float squeezable = g.horizontal && room < 0 ? g.items.Where(c => !c.fixW).Sum(c => c.w) : 0;
+            float squeeze = squeezable > 0 ? Math.Max(0, 1 + room / squeezable) : 1;
             float at = g.horizontal ? inner.x : inner.y;
             foreach (Item c in g.items)
             {
                 if (g.horizontal)
                 {
-                    float w = c.w + (c.expW ? extra : 0);
+                    float w = c.fixW ? c.w : c.w * squeeze + (c.expW ? extra : 0);
                     Place(c, new Rect(at, inner.y, w, c.expH ? inner.height : c.h));
                     at += w + Spacing;
                 }
                 else
                 {
                     float h = c.h + (c.expH ? extra : 0);
-                    Place(c, new Rect(inner.x, at, c.expW ? inner.width : Math.Min(c.w, Math.Max(inner.width, c.w)), h));
+                    Place(c, new Rect(inner.x, at, c.expW || (!c.fixW && c.w > inner.width) ? inner.width : c.w, h));
                     at += h + Spacing;
                 }
             }
