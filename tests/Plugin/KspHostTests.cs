@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -86,7 +85,7 @@ capacity = 1000 } }
 	}
 }";
 
-    static ConfigNode Colonies(string sfs) => ConfigNode.Load(sfs).GetNode("GAME").GetNodes("SCENARIO").Single(n => n.GetValue("name") == "ColonyScenario");
+    static ConfigNode Colonies(ConfigNode sfs) => sfs.GetNode("GAME").GetNodes("SCENARIO").Single(n => n.GetValue("name") == "ColonyScenario");
     static string Key(ConfigNode n) => n.name + " " + (n.GetValue("id") ?? n.GetValue("name"));
 
     // Every value and node of want is in got (the economy's time stamp aside).
@@ -104,17 +103,10 @@ capacity = 1000 } }
     [Fact]
     public void ColonyComesBackUnchangedThroughTheRunner()
     {
-        string dir = Disk.Dir(), save = Path.Combine(dir, "in.sfs"), saved = Path.Combine(dir, "out.sfs");
-        string repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
-        File.WriteAllText(save, Save);
-        var run = Process.Start(new ProcessStartInfo("mono", $"\"{repo}/stubs/KspHost/bin/Release/net48/KspHost.exe\" \"{repo}/002_ConstellationColonies\" \"{save}\" FLIGHT -")
-            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
-        run.StandardInput.Write("frames 30\nsave " + saved + "\n");
-        run.StandardInput.Close();
-        string output = run.StandardOutput.ReadToEnd();
-        run.WaitForExit();
+        string saved = Path.Combine(Disk.Dir(), "out.sfs");
+        string output = KspRun.Run(Save, "FLIGHT", "frames 30\nsave " + saved + "\n");
 
         Assert.True(File.Exists(saved), output);
-        AssertHolds(Colonies(save), Colonies(saved));
+        AssertHolds(Colonies(ConfigNode.Parse(Save)), Colonies(ConfigNode.Load(saved)));
     }
 }

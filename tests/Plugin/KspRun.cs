@@ -1,0 +1,27 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// The plug-in and the stand-in keep static state (as KSP does), so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+// Runs the host runner (KspHost.exe under Mono, as a player starts it) on a save and a script; returns what it printed.
+static class KspRun
+{
+    public static readonly string Repo = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../.."));
+
+    // kspRoot: a folder whose GameData holds the plug-in; by default the plug-in's own folder.
+    public static string Run(string sfs, string scene, string script, string kspRoot = null)
+    {
+        string save = Path.Combine(Disk.Dir(), "game.sfs");
+        File.WriteAllText(save, sfs);
+        var run = Process.Start(new ProcessStartInfo("mono", $"\"{Repo}/stubs/KspHost/bin/Release/net48/KspHost.exe\" \"{kspRoot ?? Repo + "/002_ConstellationColonies"}\" \"{save}\" {scene} -")
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+        run.StandardInput.Write(script);
+        run.StandardInput.Close();
+        string output = run.StandardOutput.ReadToEnd();
+        run.WaitForExit();
+        return output;
+    }
+}
