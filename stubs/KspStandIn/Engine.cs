@@ -187,7 +187,7 @@ namespace KspStandIn
             foreach (Event e in HostInput.Events()) GuiPass(gui, e);
             GuiPass(gui, new Event { type = EventType.Layout });
             GuiRecord.Begin();
-            GuiPass(gui, new Event { type = EventType.Repaint });
+            GuiPass(gui, new Event { type = EventType.Repaint, mousePosition = HostInput.mouse });
             KspUiRecord.Draw();
             GuiRecord.End();
             HostInput.EndFrame();
