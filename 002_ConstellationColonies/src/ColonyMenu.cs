@@ -3175,7 +3175,7 @@ namespace ConstellationColonies
             }
             foreach (PlacedObjectData h in beds)
                 if (h.Crew.Count > 0)
-                    GUILayout.Label(ColonyCrew.Title(h) + ": " + string.Join(", ", h.Crew.ToArray()));
+                    GUILayout.Label(ColonyCrew.Title(h) + ": " + string.Join(", ", h.Crew.Select(n => n + " (" + ColonyCrew.TraitAndLevel(n) + ")").ToArray()));
             // The crew window is offered only with two or more habitats.
             if (beds.Count > 1)
             {
