@@ -46,6 +46,8 @@ namespace KspHost
                 catch (Exception e) { Console.WriteLine("error: " + e.Message); }
                 Follow();
             }
+            // The game quits: the scene's objects are destroyed (OnDestroy), as when KSP closes.
+            Engine.DestroyScene();
             return 0;
         }
 
@@ -60,7 +62,7 @@ namespace KspHost
         static void Enter(GameScenes scene)
         {
             Host.EnterScene(scene);
-            Console.WriteLine("[scene] " + scene);
+            Console.WriteLine("[scene] " + scene + (FlightGlobals.ActiveVessel != null ? ", active vessel " + FlightGlobals.ActiveVessel.vesselName : ""));
             foreach (Type t in types)
             {
                 var s = (KSPScenario)Attribute.GetCustomAttribute(t, typeof(KSPScenario));

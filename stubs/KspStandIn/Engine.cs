@@ -185,9 +185,9 @@ namespace KspStandIn
             foreach (MonoBehaviour b in Live()) if (!b.destroyed) Send(b, "LateUpdate");
             var gui = Live().Where(b => !b.destroyed).ToList();
             foreach (Event e in HostInput.Events()) GuiPass(gui, e);
-            GuiPass(gui, new Event { type = EventType.Layout });
+            GuiPass(gui, new Event { type = EventType.Layout, mousePosition = HostInput.mouse });
             GuiRecord.Begin();
-            GuiPass(gui, new Event { type = EventType.Repaint });
+            GuiPass(gui, new Event { type = EventType.Repaint, mousePosition = HostInput.mouse });
             KspUiRecord.Draw();
             GuiRecord.End();
             HostInput.EndFrame();

@@ -130,7 +130,12 @@ public class PlanetariumCamera : UnityEngine.MonoBehaviour
     public static PlanetariumCamera fetch;
     public static UnityEngine.Camera Camera;
     public MapObject target;
-    public void SetTarget(MapObject m) { target = m; }
+    /// <summary>Aims the camera at the target, keeping its heading, four radii from its centre.</summary>
+    public void SetTarget(MapObject m)
+    {
+        target = m;
+        transform.position = m.transform.position - transform.rotation * UnityEngine.Vector3.forward * (float)(4 * m.celestialBody.Radius / ScaledSpace.ScaleFactor);
+    }
 }
 
 public static class ScaledSpace
