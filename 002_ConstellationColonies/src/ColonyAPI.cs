@@ -412,7 +412,7 @@ namespace ConstellationColonies
         /// <summary>How many Kerbals a building can hold.</summary>
         public static int CrewCapacity(PlacedObjectData building)
         {
-            return ColonyCrew.CapacityOf(building);
+            return building != null ? ColonyCrew.CapacityOf(building) : 0;
         }
     }
 }
