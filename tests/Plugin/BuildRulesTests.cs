@@ -124,7 +124,7 @@ capacity = 100 } }
     [Fact]
     public void RegistriesSkipDuplicatesAndReportThem()
     {
-        string root = FlightJobsTests.Root("GameData/Zed/Zed.cfg", @"COLONY_ADDON { name = Zed }
+        string root = KspRun.Root("GameData/Zed/Zed.cfg", @"COLONY_ADDON { name = Zed }
 COLONY_ADDON { title = Other }
 COLONY_RESOURCE { name = Food }
 COLONY_RESOURCE { name = Zed_Dust }

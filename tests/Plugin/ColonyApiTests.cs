@@ -11,7 +11,15 @@ using Xunit;
 public class ColonyApiTests
 {
     static readonly Lazy<string> Run = new Lazy<string>(() => KspRun.Run(File.ReadAllText(KspRun.Repo + "/stubs/KspHost/example.sfs"), "FLIGHT",
-        File.ReadAllText(KspRun.Repo + "/examples/example.txt"), KspRun.Repo + "/examples"));
+        File.ReadAllText(KspRun.Repo + "/examples/example.txt"), ExampleRoot()));
+
+    // A KSP folder with the plug-in's folder and the example's, as the README's example run has them.
+    static string ExampleRoot()
+    {
+        string root = KspRun.Root();
+        KspRun.Copy(KspRun.Repo + "/examples/GameData/ExamplePlugin", root + "/GameData/ExamplePlugin");
+        return root;
+    }
 
     // Each purpose: the lines the run must print, in this order.
     [Theory]

@@ -11,20 +11,7 @@ public class FlightJobsTests
     const string Found = "frames 3\ntoolbar 1\nclick Found colony here\nframes 6\n";
     const string Place = "mouse down\nmouse up\n";
 
-    // A KSP folder holding a copy of the plug-in's folder (without settings of earlier runs) and the given files.
-    public static string Root(params string[] files)
-    {
-        string root = Disk.Dir(), from = KspRun.Repo + "/002_ConstellationColonies/GameData/ConstellationColonies";
-        foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories).Where(f => !f.Contains("PluginData")))
-        {
-            string to = root + "/GameData/ConstellationColonies" + f.Substring(from.Length);
-            Directory.CreateDirectory(Path.GetDirectoryName(to));
-            File.Copy(f, to);
-        }
-        return Disk.Write(root, files);
-    }
-
-    public static string Run(string sfs, string script, string root = null) => KspRun.Run(sfs, "FLIGHT", script, root ?? Root());
+    public static string Run(string sfs, string script, string root = null) => KspRun.Run(sfs, "FLIGHT", script, root);
 
     static ConfigNode[] Vessels(string sfs) => ConfigNode.Load(sfs).GetNode("GAME").GetNode("FLIGHTSTATE").GetNodes("VESSEL");
 
@@ -116,7 +103,7 @@ public class FlightJobsTests
     [Fact]
     public void AddonFromTheCreatorShowsInPanelsAndTechWindow()
     {
-        string root = Root();
+        string root = KspRun.Root();
         var p = new AddonProject { FolderPath = root + "/GameData/MunPack", Title = "Mun Pack", Version = "1.2", Author = "Ann", MinCoreVersion = "0.30" };
         p.Resources.Add(new ResourceDef { Name = "MunPack_Regolith", StartingAmount = 40, StartingCapacity = 100 });
         var s = new StructureDef { Name = "MunPack_Sifter", Title = "Regolith Sifter", Category = "Mining", Part = "oreTank" };

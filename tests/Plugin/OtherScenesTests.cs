@@ -87,23 +87,10 @@ public class OtherScenesTests
 	}
 }";
 
-    // A KSP folder whose GameData is a copy of the plug-in's, so files written under PluginData stay out of the repo.
-    static string Root()
-    {
-        string root = Disk.Dir(), from = Path.Combine(KspRun.Repo, "002_ConstellationColonies/GameData");
-        foreach (string f in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
-        {
-            string to = root + "/GameData" + f.Substring(from.Length);
-            Directory.CreateDirectory(Path.GetDirectoryName(to));
-            File.Copy(f, to);
-        }
-        return root;
-    }
-
     [Fact]
     public void TrackingStationListsShowsAndManagesColonies()
     {
-        string root = Root();
+        string root = KspRun.Root();
         // The first Show is Homestead's (Kerbin comes first); once it reads Shown, the next is Moonbase's.
         string output = KspRun.Run(Save, "TRACKSTATION", "toolbar 1\nclick Show\nclick Show\ngui\nclick Manage\nframes 2\n", root);
 
@@ -117,7 +104,7 @@ public class OtherScenesTests
     [Fact]
     public void MapIconsShowLabelsOnHoverAndSelectOnClick()
     {
-        string output = KspRun.Run(Save, "FLIGHT", "map on\nmouse 10 10\ngui\nmouse over Mun 0.1 -74.5\ngui\nmouse down\nmouse up\ngui\n", Root());
+        string output = KspRun.Run(Save, "FLIGHT", "map on\nmouse 10 10\ngui\nmouse over Mun 0.1 -74.5\ngui\nmouse down\nmouse up\ngui\n", KspRun.Root());
         string[] guis = output.Split(new[] { "--- GUI" }, System.StringSplitOptions.None);
 
         Assert.Contains("Button \"\" at 948,529 24x24", guis[1]);
@@ -132,7 +119,7 @@ public class OtherScenesTests
     public void CheatRowTogglesInfiniteResourcesAndIsSaved()
     {
         string saved = Path.Combine(Disk.Dir(), "out.sfs");
-        string output = KspRun.Run(Save, "FLIGHT", "debug\nframes 5\ngui\nclick Infinite Colony Resources\nframes 5\nsave " + saved + "\n", Root());
+        string output = KspRun.Run(Save, "FLIGHT", "debug\nframes 5\ngui\nclick Infinite Colony Resources\nframes 5\nsave " + saved + "\n", KspRun.Root());
 
         Assert.Contains("Toggle \"Infinite Electricity\" = False at 40,126 300x24\n  Toggle \"Infinite Colony Resources\" = False", output);
         Assert.Contains("[screen] Infinite colony resources on", output);
@@ -168,7 +155,7 @@ public class OtherScenesTests
     [Fact]
     public void SpaceCentreWritesTheBuildingReference()
     {
-        string root = Root();
+        string root = KspRun.Root();
         KspRun.Run(Save, "SPACECENTER", "frames 1\n", root);
         string text = File.ReadAllText(root + "/GameData/ConstellationColonies/PluginData/BuildingReference.txt");
 
@@ -180,7 +167,7 @@ public class OtherScenesTests
     [Fact]
     public void WindowPositionAndOpenPanelComeBackInTheNextRun()
     {
-        string root = Root();
+        string root = KspRun.Root();
         KspRun.Run(Save, "FLIGHT", "toolbar 1\nclick Installed add-ons\nscene TRACKSTATION\ntoolbar 1\nmouse 1600 130\nmouse down\nmouse 1000 300\nmouse up\n", root);
         string output = KspRun.Run(Save, "TRACKSTATION", "toolbar 1\ngui\nscene FLIGHT\ntoolbar 1\ngui\n", root);
 
