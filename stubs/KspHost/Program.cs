@@ -128,6 +128,7 @@ namespace KspHost
                     Frames(1);
                     break;
                 case "land": Land(arg); break;
+                case "move": Move(arg); break;
                 case "switch": Switch(arg); break;
                 case "eva": Eva(arg); break;
                 case "menu": Menu(arg); break;
@@ -251,6 +252,26 @@ namespace KspHost
             ConfigNode v = ProtoVessel.CreateVesselNode(m.Groups[1].Value, VesselType.Ship, new Orbit(0, 0, body.Radius, 0, 0, 0, 0, body), 0, parts.ToArray());
             PutDown(v, body, D(m.Groups[3].Value), D(m.Groups[4].Value));
             Console.WriteLine("landed " + m.Groups[1].Value + " on " + body.bodyName);
+            Frames(1);
+        }
+
+        /// <summary>move NAME to LAT LON ALT: a loaded vessel goes there, landed at 0 m, flying above.</summary>
+        static void Move(string arg)
+        {
+            Match m = Regex.Match(arg, @"^(.+?) to (\S+) (\S+) (\S+)$");
+            Vessel v = FlightGlobals.VesselsLoaded.FirstOrDefault(x => m.Success && x.vesselName == m.Groups[1].Value);
+            if (v == null)
+            {
+                Console.WriteLine("move: NAME to LAT LON ALT, NAME a loaded vessel");
+                return;
+            }
+            v.latitude = D(m.Groups[2].Value);
+            v.longitude = D(m.Groups[3].Value);
+            v.altitude = D(m.Groups[4].Value);
+            v.Landed = v.altitude <= 0;
+            v.situation = v.Landed ? Vessel.Situations.LANDED : Vessel.Situations.FLYING;
+            v.transform.position = v.mainBody.GetWorldSurfacePosition(v.latitude, v.longitude, v.altitude);
+            Console.WriteLine("moved " + v.vesselName + (v.Landed ? ", landed" : ", flying"));
             Frames(1);
         }
 

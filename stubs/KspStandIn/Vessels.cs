@@ -18,7 +18,17 @@ public class CelestialBody : MonoBehaviour
     public MapObject MapObject;
     internal Vector3d universe;
     public Transform bodyTransform => transform;
-    public Vector3d position => universe - (FlightGlobals.currentMainBody ?? FlightGlobals.GetHomeBody()).universe;
+    /// <summary>Relative to the world origin; the sun turns about y once a spin of the origin's body, so day and night pass.</summary>
+    public Vector3d position
+    {
+        get
+        {
+            CelestialBody o = FlightGlobals.currentMainBody ?? FlightGlobals.GetHomeBody();
+            Vector3d p = universe - o.universe;
+            double a = referenceBody == this && o.rotationPeriod > 0 ? -2 * Math.PI * Planetarium.GetUniversalTime() / o.rotationPeriod : 0;
+            return new Vector3d(p.x * Math.Cos(a) - p.z * Math.Sin(a), p.y, p.x * Math.Sin(a) + p.z * Math.Cos(a));
+        }
+    }
 
     /// <summary>Outward unit normal at a latitude and longitude (degrees): y is north, longitude 0 on +x, 90 on +z.</summary>
     public Vector3d GetSurfaceNVector(double lat, double lon)
@@ -465,7 +475,7 @@ public static class PartLoader
     public static List<AvailablePart> LoadedPartsList = new List<AvailablePart>();
     public static AvailablePart getPartInfoByName(string name) => LoadedPartsList.FirstOrDefault(p => p.name == name);
 
-    /// <summary>From the PART nodes in GameData; each part's prefab has a "model" child, a 1.25 m box.</summary>
+    /// <summary>From the PART nodes in GameData; each part's prefab has a "model" child, a 1.25 m box with its collider.</summary>
     internal static void Load(GameDatabase db)
     {
         LoadedPartsList = new List<AvailablePart>();
@@ -488,6 +498,7 @@ public static class PartLoader
             model.transform.SetParent(go.transform, false);
             model.AddComponent<MeshFilter>();
             model.AddComponent<MeshRenderer>().meshSize = Vector3.one * 1.25f;
+            model.AddComponent<BoxCollider>().size = Vector3.one * 1.25f;
             foreach (ConfigNode m in n.GetNodes("MODULE"))
                 if ((m.GetValue("name") ?? "").StartsWith("ModuleDeployable", StringComparison.Ordinal))
                 {
