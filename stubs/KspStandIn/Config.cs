@@ -11,33 +11,26 @@ public class ConfigNode
 {
     public class Value
     {
-        public string name, value, comment;
+        public string name, value;
         public Value(string name, string value) { this.name = name; this.value = value; }
     }
 
     static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     public string name = "";
-    public string id = "";
     public readonly List<Value> values = new List<Value>();
     public readonly List<ConfigNode> nodes = new List<ConfigNode>();
     public ConfigNode() { }
     public ConfigNode(string name) { this.name = name ?? ""; }
 
-    public int CountValues => values.Count;
-    public int CountNodes => nodes.Count;
-    public bool HasData => values.Count > 0 || nodes.Count > 0;
     public bool HasValue(string key) => values.Any(v => v.name == key);
     public bool HasNode(string key) => nodes.Any(n => n.name == key);
     public string GetValue(string key) => values.FirstOrDefault(v => v.name == key)?.value;
     public string[] GetValues(string key) => values.Where(v => v.name == key).Select(v => v.value).ToArray();
-    public string[] GetValues() => values.Select(v => v.value).ToArray();
     public ConfigNode GetNode(string key) => nodes.FirstOrDefault(n => n.name == key);
     public ConfigNode[] GetNodes(string key) => nodes.Where(n => n.name == key).ToArray();
-    public ConfigNode[] GetNodes() => nodes.ToArray();
     public void AddValue(string key, object value) { values.Add(new Value(key, Write(value))); }
     public ConfigNode AddNode(string key) { var n = new ConfigNode(key); nodes.Add(n); return n; }
     public ConfigNode AddNode(ConfigNode node) { nodes.Add(node); return node; }
-    public ConfigNode AddNode(string key, ConfigNode node) { node.name = key; nodes.Add(node); return node; }
     public bool SetValue(string key, object value, bool createIfNotFound = false)
     {
         Value v = values.FirstOrDefault(x => x.name == key);
@@ -45,22 +38,14 @@ public class ConfigNode
         else if (createIfNotFound) AddValue(key, value);
         return v != null || createIfNotFound;
     }
-    public void RemoveValue(string key) { Value v = values.FirstOrDefault(x => x.name == key); if (v != null) values.Remove(v); }
     public void RemoveValues(string key) { values.RemoveAll(v => v.name == key); }
-    public void RemoveNode(string key) { ConfigNode n = GetNode(key); if (n != null) nodes.Remove(n); }
     public void RemoveNodes(string key) { nodes.RemoveAll(n => n.name == key); }
-    public void ClearData() { values.Clear(); nodes.Clear(); }
     public ConfigNode CreateCopy()
     {
         var c = new ConfigNode(name);
         foreach (Value v in values) c.values.Add(new Value(v.name, v.value));
         foreach (ConfigNode n in nodes) c.nodes.Add(n.CreateCopy());
         return c;
-    }
-    public void CopyTo(ConfigNode to)
-    {
-        foreach (Value v in values) to.values.Add(new Value(v.name, v.value));
-        foreach (ConfigNode n in nodes) to.nodes.Add(n.CreateCopy());
     }
 
     static string Write(object v)
@@ -85,9 +70,7 @@ public class ConfigNode
     public bool TryGetValue(string key, ref int v) => Try(key, ref v, s => int.Parse(s, NumberStyles.Integer, Inv));
     public bool TryGetValue(string key, ref uint v) => Try(key, ref v, s => uint.Parse(s, NumberStyles.Integer, Inv));
     public bool TryGetValue(string key, ref bool v) => Try(key, ref v, bool.Parse);
-    public bool TryGetValue(string key, ref Vector3 v) => Try(key, ref v, ParseVector3);
     public bool TryGetValue(string key, ref Color v) => Try(key, ref v, ParseColor);
-    public bool TryGetValue(string key, ref Guid v) => Try(key, ref v, s => new Guid(s));
     bool Try<T>(string key, ref T v, Func<string, T> parse)
     {
         string s = GetValue(key);
@@ -186,30 +169,25 @@ public class ConfigNode
 
 public class UrlDir
 {
-    public string name = "", url = "";
     public class UrlFile
     {
-        public string name = "", url = "", fullPath = "", fileExtension = "";
-        public UrlDir parent;
+        public string url = "", fileExtension = "";
     }
     public class UrlConfig
     {
-        public string name = "", type = "", url = "";
+        public string type = "", url = "";
         public ConfigNode config;
         public UrlFile parent;
     }
-    public readonly List<UrlConfig> AllConfigs = new List<UrlConfig>();
-    public readonly List<UrlFile> AllFiles = new List<UrlFile>();
 }
 
 public class GameDatabase
 {
     public static GameDatabase Instance;
-    public UrlDir root = new UrlDir { name = "root" };
-    readonly List<string> folders = new List<string>();
+    readonly List<UrlDir.UrlConfig> configs = new List<UrlDir.UrlConfig>();
+    readonly List<UrlDir.UrlFile> files = new List<UrlDir.UrlFile>();
     readonly Dictionary<string, Texture2D> textures = new Dictionary<string, Texture2D>();
     readonly Dictionary<string, GameObject> models = new Dictionary<string, GameObject>();
-    public bool IsReady() => true;
 
     /// <summary>Reads every .cfg below the folders (each a GameData folder); urls are paths from the folder, without extension.</summary>
     internal GameDatabase(IEnumerable<string> gameDataFolders)
@@ -217,29 +195,28 @@ public class GameDatabase
         foreach (string folder in gameDataFolders)
         {
             string top = Path.GetFullPath(folder);
-            folders.Add(top);
             foreach (string path in Directory.GetFiles(top, "*.*", SearchOption.AllDirectories).OrderBy(p => p, StringComparer.Ordinal))
             {
                 string rel = path.Substring(top.Length + 1).Replace('\\', '/');
                 string ext = Path.GetExtension(rel);
-                var file = new UrlDir.UrlFile { name = Path.GetFileNameWithoutExtension(rel), url = rel.Substring(0, rel.Length - ext.Length), fullPath = path, fileExtension = ext.TrimStart('.') };
-                root.AllFiles.Add(file);
+                var file = new UrlDir.UrlFile { url = rel.Substring(0, rel.Length - ext.Length), fileExtension = ext.TrimStart('.') };
+                files.Add(file);
                 if (!ext.Equals(".cfg", StringComparison.OrdinalIgnoreCase)) continue;
                 foreach (ConfigNode n in ConfigNode.Load(path).nodes)
                 {
                     string id = n.GetValue("name") ?? n.name;
-                    root.AllConfigs.Add(new UrlDir.UrlConfig { name = id, type = n.name, url = file.url + "/" + id, config = n, parent = file });
+                    configs.Add(new UrlDir.UrlConfig { type = n.name, url = file.url + "/" + id, config = n, parent = file });
                 }
             }
         }
     }
 
-    public UrlDir.UrlConfig[] GetConfigs(string type) => root.AllConfigs.Where(c => c.type == type).ToArray();
+    public UrlDir.UrlConfig[] GetConfigs(string type) => configs.Where(c => c.type == type).ToArray();
     public ConfigNode[] GetConfigNodes(string type) => GetConfigs(type).Select(c => c.config).ToArray();
 
     static readonly string[] TextureExtensions = { "png", "dds", "jpg", "jpeg", "tga", "mbm", "truecolor" };
     UrlDir.UrlFile FileFor(string url, params string[] extensions) =>
-        root.AllFiles.FirstOrDefault(f => f.url == url && extensions.Contains(f.fileExtension.ToLowerInvariant()));
+        files.FirstOrDefault(f => f.url == url && extensions.Contains(f.fileExtension.ToLowerInvariant()));
 
     /// <summary>A placeholder texture named by its url, when GameData has an image file of that url.</summary>
     public Texture2D GetTexture(string url, bool asNormalMap)
@@ -251,7 +228,6 @@ public class GameDatabase
         textures[url] = t;
         return t;
     }
-    public bool ExistsTexture(string url) => FileFor(url, TextureExtensions) != null;
 
     /// <summary>A placeholder model (an inactive prefab holding a 1 m box) named by its url, when GameData has a .mu file of that url.</summary>
     public GameObject GetModelPrefab(string url)
@@ -267,7 +243,6 @@ public class GameDatabase
         models[url] = go;
         return go;
     }
-    public bool ExistsModel(string url) => FileFor(url, "mu") != null;
 }
 
 public static class KSPUtil

@@ -30,11 +30,7 @@ namespace KspStandIn
             }
             if (m == null) return;
             try { m.Invoke(b, null); }
-            catch (TargetInvocationException e)
-            {
-                if (e.InnerException is ExitGUIException) return;
-                Debug.LogError(b.GetType().Name + "." + message + ": " + e.InnerException);
-            }
+            catch (TargetInvocationException e) { Debug.LogError(b.GetType().Name + "." + message + ": " + e.InnerException); }
         }
 
         static IEnumerable<GameObject> All(bool includeInactive) => Roots.ToList().SelectMany(g => g.Tree(includeInactive));
@@ -95,7 +91,7 @@ namespace KspStandIn
 
         static GameObject CloneTree(GameObject src, Transform parent, Dictionary<Object, Object> map, List<KeyValuePair<Component, Component>> pairs)
         {
-            var go = new GameObject(src.name) { layer = src.layer, tag = src.tag, active = src.active };
+            var go = new GameObject(src.name) { layer = src.layer, active = src.active };
             go.transform.SetParent(parent, false);
             map[src] = go;
             map[src.transform] = go.transform;
@@ -168,7 +164,7 @@ namespace KspStandIn
         /// </summary>
         public static void Frame(float dt)
         {
-            Time.deltaTime = Time.unscaledDeltaTime = dt;
+            Time.deltaTime = dt;
             Time.time += dt;
             Time.unscaledTime += dt;
             Time.realtimeSinceStartup += dt;

@@ -1,7 +1,6 @@
 // A stand-in for KSP's game state: scenes, the current game and its save, events, funds, science, locks, messages.
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -24,9 +23,8 @@ public class KSPAddon : Attribute
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPScenario : Attribute
 {
-    public readonly ScenarioCreationOptions createOptions;
     public readonly GameScenes[] tgtScenes;
-    public KSPScenario(ScenarioCreationOptions createOptions, params GameScenes[] tgtScenes) { this.createOptions = createOptions; this.tgtScenes = tgtScenes; }
+    public KSPScenario(ScenarioCreationOptions createOptions, params GameScenes[] tgtScenes) { this.tgtScenes = tgtScenes; }
 }
 
 /// <summary>A game's scenario: the host loads it from its SCENARIO node (Load) and writes it back (Save).</summary>
@@ -37,7 +35,6 @@ public class ScenarioModule : MonoBehaviour
     public virtual void OnLoad(ConfigNode node) { }
     public virtual void OnSave(ConfigNode node) { }
     public void Load(ConfigNode node) { OnLoad(node); }
-    public void Save(ConfigNode node) { OnSave(node); }
 }
 
 public static class HighLogic
@@ -77,10 +74,8 @@ public class ProtoScenarioModule
 public class Game
 {
     public enum Modes { SANDBOX, CAREER, SCENARIO, SCENARIO_NON_RESUMABLE, SCIENCE_SANDBOX, MISSION, MISSION_BUILDER }
-    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     public Modes Mode = Modes.SANDBOX;
     public string Title = "default";
-    public GameScenes startScene = GameScenes.SPACECENTER;
     public FlightState flightState = new FlightState();
     public KerbalRoster CrewRoster = new KerbalRoster();
     public GameParameters Parameters = new GameParameters();
@@ -88,16 +83,12 @@ public class Game
     /// <summary>The GAME node's other values and nodes, written back unchanged.</summary>
     ConfigNode rest = new ConfigNode("GAME");
 
-    public Game() { }
-
-    /// <summary>Reads a GAME node: mode, title, scene, SCENARIO nodes (Funding and R&D become their instances), FLIGHTSTATE, ROSTER.</summary>
+    /// <summary>Reads a GAME node: mode, title, SCENARIO nodes (Funding and R&D become their instances), FLIGHTSTATE, ROSTER.</summary>
     public Game(ConfigNode node)
     {
         string v = node.GetValue("Mode");
         if (v != null) Mode = (Modes)Enum.Parse(typeof(Modes), v, true);
         Title = node.GetValue("Title") ?? Title;
-        v = node.GetValue("scene");
-        if (v != null) startScene = int.TryParse(v, out int s) ? (GameScenes)s : (GameScenes)Enum.Parse(typeof(GameScenes), v, true);
         Parameters.Career.TechTreeUrl = node.GetNode("PARAMETERS")?.GetNode("Career")?.GetValue("TechTreeUrl") ?? Parameters.Career.TechTreeUrl;
         foreach (ConfigNode k in node.GetNode("ROSTER")?.GetNodes("KERBAL") ?? new ConfigNode[0]) CrewRoster.Add(new ProtoCrewMember(k));
         ConfigNode fs = node.GetNode("FLIGHTSTATE");
@@ -169,8 +160,6 @@ public class Game
         if (HighLogic.LoadedSceneIsFlight && FlightGlobals.currentMainBody != null && pv.referenceBody == FlightGlobals.currentMainBody) pv.Load();
         return pv;
     }
-
-    public void Updated() { }
 }
 
 public static class GameSettings
@@ -227,13 +216,6 @@ public class EventData<T>
     public void Add(Action<T> a) { handlers.Add(a); }
     public void Remove(Action<T> a) { handlers.Remove(a); }
     public void Fire(T data) { foreach (Action<T> a in handlers.ToList()) a(data); }
-}
-public class EventData<A, B>
-{
-    readonly List<Action<A, B>> handlers = new List<Action<A, B>>();
-    public void Add(Action<A, B> a) { handlers.Add(a); }
-    public void Remove(Action<A, B> a) { handlers.Remove(a); }
-    public void Fire(A a, B b) { foreach (Action<A, B> h in handlers.ToList()) h(a, b); }
 }
 
 public static class GameEvents
@@ -297,8 +279,6 @@ public class ResearchAndDevelopment
         RDTech.State s;
         return Instance != null && techId != null && Instance.techs.TryGetValue(techId, out s) ? s : RDTech.State.Unavailable;
     }
-    /// <summary>Marks a tech researched (for the host runner and its scripts).</summary>
-    public void UnlockTech(string techId) { techs[techId] = RDTech.State.Available; }
 }
 
 public class Planetarium
@@ -323,7 +303,6 @@ public static class InputLockManager
     public static ControlTypes SetControlLock(ControlTypes locks, string lockID) { lockStack[lockID] = locks; return locks; }
     public static ControlTypes GetControlLock(string lockID) { ControlTypes c; return lockStack.TryGetValue(lockID, out c) ? c : ControlTypes.NONE; }
     public static void RemoveControlLock(string lockID) { lockStack.Remove(lockID); }
-    public static bool IsLocked(ControlTypes c) => lockStack.Values.Any(l => (l & c) != 0);
 }
 
 public class ScreenMessage
@@ -340,7 +319,6 @@ public static class ScreenMessages
         Console.WriteLine("[screen] " + message);
         return new ScreenMessage { message = message, duration = duration, style = style };
     }
-    public static ScreenMessage PostScreenMessage(string message) => PostScreenMessage(message, 3f, ScreenMessageStyle.UPPER_CENTER);
 }
 
 public class CameraManager : MonoBehaviour
@@ -362,4 +340,3 @@ namespace KSP.Localization
 
 namespace Expansions { public static class ExpansionsLoader { } }
 namespace Expansions.Missions { public class MissionSystem { } }
-namespace UnityEngine.UI { }

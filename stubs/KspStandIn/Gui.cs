@@ -29,12 +29,8 @@ namespace UnityEngine
         public EventType type { get { return t; } set { t = value; if (value != EventType.Used) raw = value; } }
         public EventType rawType => raw;
         public Vector2 mousePosition, delta;
-        public int button, clickCount = 1;
+        public int button;
         public KeyCode keyCode;
-        public char character;
-        public bool shift, control, alt;
-        public bool isMouse => raw <= EventType.MouseDrag || raw == EventType.ScrollWheel;
-        public bool isKey => raw == EventType.KeyDown || raw == EventType.KeyUp;
         public void Use() { type = EventType.Used; }
     }
 
@@ -43,12 +39,7 @@ namespace UnityEngine
         public static Vector3 mousePosition => new Vector3(HostInput.mouse.x, Screen.height - HostInput.mouse.y, 0f);
         public static bool GetKey(KeyCode k) => HostInput.held.Contains(k);
         public static bool GetKeyDown(KeyCode k) => HostInput.down.Contains(k);
-        public static bool GetKeyUp(KeyCode k) => HostInput.up.Contains(k);
-        public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
-        public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static bool anyKeyDown => HostInput.down.Count > 0;
-        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? HostInput.wheel : 0f;
     }
 
     public class GUIContent
@@ -56,14 +47,10 @@ namespace UnityEngine
         public string text = "", tooltip = "";
         public Texture image;
         public static GUIContent none => new GUIContent("");
-        public GUIContent() { }
         public GUIContent(string text) { this.text = text ?? ""; }
         public GUIContent(string text, string tooltip) : this(text) { this.tooltip = tooltip ?? ""; }
         public GUIContent(Texture image) { this.image = image; }
         public GUIContent(Texture image, string tooltip) : this(image) { this.tooltip = tooltip ?? ""; }
-        public GUIContent(string text, Texture image) : this(text) { this.image = image; }
-        public GUIContent(string text, Texture image, string tooltip) : this(text, tooltip) { this.image = image; }
-        public GUIContent(GUIContent c) : this(c.text, c.image, c.tooltip) { }
     }
 
     public class GUIStyleState
@@ -127,7 +114,6 @@ namespace UnityEngine
             label = GUIStyle.Named("label", 2, 2), textField = GUIStyle.Named("textfield", 3, 3), textArea = GUIStyle.Named("textarea", 3, 3),
             window = new GUIStyle { name = "window", padding = new RectOffset(6, 6, 20, 6) },
             horizontalSlider = GUIStyle.Named("horizontalslider", 0, 0), horizontalSliderThumb = GUIStyle.Named("horizontalsliderthumb", 0, 0),
-            verticalSlider = GUIStyle.Named("verticalslider", 0, 0), verticalSliderThumb = GUIStyle.Named("verticalsliderthumb", 0, 0),
             horizontalScrollbar = GUIStyle.Named("horizontalscrollbar", 0, 0), horizontalScrollbarThumb = GUIStyle.Named("horizontalscrollbarthumb", 0, 0),
             verticalScrollbar = GUIStyle.Named("verticalscrollbar", 0, 0), verticalScrollbarThumb = GUIStyle.Named("verticalscrollbarthumb", 0, 0),
             scrollView = GUIStyle.Named("scrollview", 0, 0);
@@ -144,17 +130,15 @@ namespace UnityEngine
 
     public static class GUIUtility
     {
-        public static int hotControl;
         /// <summary>Setting it to 0 drops the keyboard focus.</summary>
         public static int keyboardControl { get { return GUI.focused == null ? 0 : 1; } set { if (value == 0) GUI.focused = null; } }
-        public static void ExitGUI() { throw new ExitGUIException(); }
     }
 
     public static partial class GUI
     {
         public delegate void WindowFunction(int id);
         public static Color color = Color.white, backgroundColor = Color.white, contentColor = Color.white;
-        public static bool enabled = true, changed;
+        public static bool enabled = true;
         public static int depth;
         public static string tooltip = "";
         static GUISkin skinNow;
@@ -208,23 +192,16 @@ namespace UnityEngine
             Event e = Event.current;
             if (!enabled || e.type != EventType.MouseUp) return false;
             bool hit = e.byText ? HostInput.TakeClick(c) : e.button == 0 && r.Contains(e.mousePosition) && r.Contains(HostInput.downAt - origin);
-            if (hit) { e.Use(); changed = true; }
+            if (hit) e.Use();
             return hit;
         }
 
-        public static void Label(Rect r, string text) { Label(r, new GUIContent(text), skin.label); }
         public static void Label(Rect r, string text, GUIStyle style) { Label(r, new GUIContent(text), style); }
-        public static void Label(Rect r, GUIContent c) { Label(r, c, skin.label); }
         public static void Label(Rect r, GUIContent c, GUIStyle style) { lastLabel = c.text; Record(GuiKind.Label, r, c, null); }
-        public static void Box(Rect r, string text) { Box(r, new GUIContent(text), skin.box); }
         public static void Box(Rect r, GUIContent c) { Box(r, c, skin.box); }
         public static void Box(Rect r, GUIContent c, GUIStyle style) { Record(GuiKind.Box, r, c, null); }
-        public static void Box(Rect r, string text, GUIStyle style) { Box(r, new GUIContent(text), style); }
-        public static bool Button(Rect r, string text) => Button(r, new GUIContent(text), skin.button);
-        public static bool Button(Rect r, string text, GUIStyle style) => Button(r, new GUIContent(text), style);
         public static bool Button(Rect r, GUIContent c) => Button(r, c, skin.button);
         public static bool Button(Rect r, GUIContent c, GUIStyle style) { Record(GuiKind.Button, r, c, null); return Pressed(r, c); }
-        public static bool Toggle(Rect r, bool value, string text) => Toggle(r, value, new GUIContent(text), skin.toggle);
         public static bool Toggle(Rect r, bool value, GUIContent c, GUIStyle style)
         {
             Record(GuiKind.Toggle, r, c, value ? "True" : "False");
@@ -244,12 +221,11 @@ namespace UnityEngine
             nextName = null;
             Event e = Event.current;
             string typed = HostInput.TakeTyping(name, lastLabel, text);
-            if (typed != null) { text = maxLength > 0 && typed.Length > maxLength ? typed.Substring(0, maxLength) : typed; focused = name; changed = true; }
+            if (typed != null) { text = maxLength > 0 && typed.Length > maxLength ? typed.Substring(0, maxLength) : typed; focused = name; }
             if (e.type == EventType.MouseDown && r.Contains(e.mousePosition) && enabled) { focused = name; e.Use(); }
             Record(GuiKind.TextField, r, new GUIContent(name ?? ""), text);
             return text;
         }
-        public static string TextField(Rect r, string text) => Field(r, text, -1);
 
         internal static float Slider(Rect r, float value, float left, float right)
         {
@@ -258,18 +234,13 @@ namespace UnityEngine
             {
                 value = left + Mathf.Clamp01((e.mousePosition.x - r.x) / r.width) * (right - left);
                 e.Use();
-                changed = true;
             }
             Record(GuiKind.Slider, r, new GUIContent(lastLabel ?? ""), value.ToString("R", System.Globalization.CultureInfo.InvariantCulture));
             return value;
         }
-        public static float HorizontalSlider(Rect r, float value, float left, float right) => Slider(r, value, left, right);
-
-        public static Rect Window(int id, Rect r, WindowFunction func, string text) => Window(id, r, func, new GUIContent(text), skin.window);
-        public static Rect Window(int id, Rect r, WindowFunction func, GUIContent c, GUIStyle style) => RunWindow(id, r, func, c, style, null);
 
         /// <summary>Runs a window function with the window's position as origin; a GUILayout window grows to fit its content.</summary>
-        internal static Rect RunWindow(int id, Rect r, WindowFunction func, GUIContent c, GUIStyle style, GUILayoutOption[] options)
+        internal static Rect RunWindow(int id, Rect r, WindowFunction func, GUIContent c, GUILayoutOption[] options)
         {
             string outerWindow = window;
             int outerId = windowId;
@@ -280,9 +251,9 @@ namespace UnityEngine
             PushOrigin(r.position);
             try
             {
-                if (options != null) r = GUILayout.BeginWindow(id, r, style ?? skin.window, options);
+                r = GUILayout.BeginWindow(id, r, options);
                 func(id);
-                if (options != null) r = GUILayout.EndWindow(r);
+                r = GUILayout.EndWindow(r);
             }
             finally
             {
@@ -302,20 +273,14 @@ namespace UnityEngine
             else if (e.rawType == EventType.MouseUp) dragWindow = int.MinValue;
         }
         public static void BringWindowToFront(int id) { }
-        public static void BeginGroup(Rect r) { PushOrigin(r.position); }
-        public static void EndGroup() { PopOrigin(); }
     }
 
     public static class GUILayout
     {
         public static GUILayoutOption Width(float v) => new GUILayoutOption('W', v);
         public static GUILayoutOption Height(float v) => new GUILayoutOption('H', v);
-        public static GUILayoutOption MinWidth(float v) => new GUILayoutOption('w', v);
         public static GUILayoutOption MinHeight(float v) => new GUILayoutOption('h', v);
-        public static GUILayoutOption MaxWidth(float v) => new GUILayoutOption('x', v);
         public static GUILayoutOption MaxHeight(float v) => new GUILayoutOption('y', v);
-        public static GUILayoutOption ExpandWidth(bool v) => new GUILayoutOption('E', v ? 1 : 0);
-        public static GUILayoutOption ExpandHeight(bool v) => new GUILayoutOption('e', v ? 1 : 0);
 
         const float Spacing = 4f;
 
@@ -332,8 +297,6 @@ namespace UnityEngine
             public RectOffset pad = new RectOffset();
             public readonly List<Item> items = new List<Item>();
             public int cursor;
-            public Vector2 scrollPos;
-            public Rect view;
             public float contentH;
         }
 
@@ -408,7 +371,7 @@ namespace UnityEngine
             Rect inner = g.scroll
                 ? new Rect(0, 0, r.width - (g.contentH > r.height ? 16f : 0f), Math.Max(r.height, g.contentH))
                 : new Rect(r.x + g.pad.left, r.y + g.pad.top, r.width - g.pad.horizontal, r.height - g.pad.vertical);
-            if (g.scroll) { g.view = r; inner = new Rect(g.pad.left, g.pad.top, inner.width - g.pad.horizontal, inner.height - g.pad.vertical); }
+            if (g.scroll) inner = new Rect(g.pad.left, g.pad.top, inner.width - g.pad.horizontal, inner.height - g.pad.vertical);
             float used = g.items.Sum(c => g.horizontal ? c.w : c.h) + Spacing * Math.Max(0, g.items.Count - 1);
             int stretchers = g.items.Count(c => g.horizontal ? c.expW : c.expH);
             float room = (g.horizontal ? inner.width : inner.height) - used;
@@ -447,12 +410,8 @@ namespace UnityEngine
                     {
                         case 'W': it.w = o.value; it.expW = false; it.fixW = true; break;
                         case 'H': it.h = o.value; it.expH = false; it.fixH = true; break;
-                        case 'w': it.w = Math.Max(it.w, o.value); break;
                         case 'h': it.h = Math.Max(it.h, o.value); break;
-                        case 'x': it.w = Math.Min(it.w, o.value); break;
                         case 'y': it.h = Math.Min(it.h, o.value); break;
-                        case 'E': it.expW = o.value > 0; break;
-                        case 'e': it.expH = o.value > 0; break;
                     }
                 current.items.Add(it);
                 last = new Rect(0, 0, 1, 1);
@@ -473,21 +432,14 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] o) { Label(new GUIContent(text), GUI.skin.label, o); }
         public static void Label(string text, GUIStyle s, params GUILayoutOption[] o) { Label(new GUIContent(text), s, o); }
-        public static void Label(Texture image, params GUILayoutOption[] o) { Label(new GUIContent(image), GUI.skin.label, o); }
-        public static void Label(GUIContent c, params GUILayoutOption[] o) { Label(c, GUI.skin.label, o); }
         public static void Label(GUIContent c, GUIStyle s, params GUILayoutOption[] o) { GUI.Label(Slot(c, s, o), c, s); }
-        public static void Box(string text, params GUILayoutOption[] o) { Box(new GUIContent(text), GUI.skin.box, o); }
-        public static void Box(GUIContent c, GUIStyle s, params GUILayoutOption[] o) { GUI.Box(Slot(c, s, o), c, s); }
         public static bool Button(string text, params GUILayoutOption[] o) => Button(new GUIContent(text), GUI.skin.button, o);
         public static bool Button(string text, GUIStyle s, params GUILayoutOption[] o) => Button(new GUIContent(text), s, o);
-        public static bool Button(Texture image, params GUILayoutOption[] o) => Button(new GUIContent(image), GUI.skin.button, o);
         public static bool Button(GUIContent c, params GUILayoutOption[] o) => Button(c, GUI.skin.button, o);
         public static bool Button(GUIContent c, GUIStyle s, params GUILayoutOption[] o) => GUI.Button(Slot(c, s, o), c, s);
         public static bool Toggle(bool value, string text, params GUILayoutOption[] o) => Toggle(value, new GUIContent(text), GUI.skin.toggle, o);
         public static bool Toggle(bool value, string text, GUIStyle s, params GUILayoutOption[] o) => Toggle(value, new GUIContent(text), s, o);
-        public static bool Toggle(bool value, GUIContent c, params GUILayoutOption[] o) => Toggle(value, c, GUI.skin.toggle, o);
         public static bool Toggle(bool value, GUIContent c, GUIStyle s, params GUILayoutOption[] o) => GUI.Toggle(Slot(c, s, o), value, c, s);
-        public static string TextField(string text, params GUILayoutOption[] o) => TextField(text, -1, GUI.skin.textField, o);
         public static string TextField(string text, int maxLength, params GUILayoutOption[] o) => TextField(text, maxLength, GUI.skin.textField, o);
         public static string TextField(string text, int maxLength, GUIStyle s, params GUILayoutOption[] o) => GUI.Field(Slot(new GUIContent(text ?? ""), s, o), text ?? "", maxLength);
         public static float HorizontalSlider(float value, float left, float right, params GUILayoutOption[] o) =>
@@ -514,7 +466,6 @@ namespace UnityEngine
         }
         static void EndGroup() { current = stack.Count > 0 ? stack.Pop() : current; }
         public static void BeginHorizontal(params GUILayoutOption[] o) { BeginGroup(true, null, o); }
-        public static void BeginHorizontal(GUIStyle s, params GUILayoutOption[] o) { BeginGroup(true, s, o); }
         public static void EndHorizontal() { EndGroup(); }
         public static void BeginVertical(params GUILayoutOption[] o) { BeginGroup(false, null, o); }
         public static void BeginVertical(GUIStyle s, params GUILayoutOption[] o) { BeginGroup(false, s, o); }
@@ -535,7 +486,6 @@ namespace UnityEngine
                 if (e.type == EventType.ScrollWheel && view.Contains(e.mousePosition)) { pos.y += e.delta.y * 20f; e.Use(); }
                 pos.y = Mathf.Clamp(pos.y, 0, maxY);
             }
-            s.scrollPos = pos;
             stack.Push(current);
             current = s;
             GUI.PushOrigin(view.position - pos);
@@ -562,20 +512,17 @@ namespace UnityEngine
         }
 
         public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, params GUILayoutOption[] o) =>
-            GUI.RunWindow(id, r, func, new GUIContent(text), GUI.skin.window, o);
-        public static Rect Window(int id, Rect r, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] o) =>
-            GUI.RunWindow(id, r, func, new GUIContent(text), style, o);
+            GUI.RunWindow(id, r, func, new GUIContent(text), o);
 
-        internal static Rect BeginWindow(int id, Rect r, GUIStyle style, GUILayoutOption[] o)
+        internal static Rect BeginWindow(int id, Rect r, GUILayoutOption[] o)
         {
             foreach (GUILayoutOption opt in o)
             {
                 if (opt.kind == 'W') r.width = opt.value;
                 if (opt.kind == 'H') r.height = opt.value;
-                if (opt.kind == 'w') r.width = Math.Max(r.width, opt.value);
                 if (opt.kind == 'h') r.height = Math.Max(r.height, opt.value);
             }
-            BeginRoot("window" + id, style.padding);
+            BeginRoot("window" + id, GUI.skin.window.padding);
             windowRects.Push(r);
             return r;
         }
@@ -595,12 +542,6 @@ namespace UnityEngine
     public static class GUILayoutUtility
     {
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => GUILayout.Reserve(width, height, null, options);
-        public static Rect GetRect(float width, float height, GUIStyle style, params GUILayoutOption[] options) => GUILayout.Reserve(width, height, style, options);
-        public static Rect GetRect(GUIContent content, GUIStyle style, params GUILayoutOption[] options)
-        {
-            Vector2 s = style.CalcSize(content);
-            return GUILayout.Reserve(s.x, s.y, style, options);
-        }
         public static Rect GetLastRect() => GUILayout.LastRect;
     }
 }

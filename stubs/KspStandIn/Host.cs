@@ -142,11 +142,10 @@ namespace KspStandIn
     {
         internal static Vector2 mouse = new Vector2(960, 540), downAt;
         static Vector2 lastMouse = new Vector2(960, 540);
-        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> keysThisFrame = new HashSet<KeyCode>(), mouseHeld = new HashSet<KeyCode>();
         static readonly List<Event> pending = new List<Event>();
         static string click, typeTarget, typeText;
-        internal static float wheel;
 
         /// <summary>Whether the last frame's click reached something.</summary>
         public static bool ClickTaken { get; private set; }
@@ -171,7 +170,7 @@ namespace KspStandIn
             if (shift) keysThisFrame.Add(KeyCode.LeftShift);
             if (ctrl) keysThisFrame.Add(KeyCode.LeftControl);
             if (alt) keysThisFrame.Add(KeyCode.LeftAlt);
-            pending.Add(new Event { type = EventType.KeyDown, keyCode = key, shift = shift, control = ctrl, alt = alt, mousePosition = mouse });
+            pending.Add(new Event { type = EventType.KeyDown, keyCode = key, mousePosition = mouse });
         }
 
         /// <summary>Moves the mouse to a screen point (GUI coordinates, y down); with a button held it drags.</summary>
@@ -194,13 +193,11 @@ namespace KspStandIn
         public static void MouseUp(int button = 0)
         {
             mouseHeld.Remove(KeyCode.Mouse0 + button);
-            up.Add(KeyCode.Mouse0 + button);
             pending.Add(new Event { type = EventType.MouseUp, button = button, mousePosition = mouse });
         }
 
         public static void Scroll(float delta)
         {
-            wheel = -delta / 20f;
             pending.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(0, delta), mousePosition = mouse });
         }
 
@@ -225,23 +222,13 @@ namespace KspStandIn
             pending.Clear();
             keysThisFrame.Clear();
             down.Clear();
-            up.Clear();
             click = null;
             typeTarget = null;
-            wheel = 0;
         }
 
         internal static bool TakeClick(GUIContent c)
         {
             if (click == null || c == null || (c.text != click && c.tooltip != click)) return false;
-            click = null;
-            ClickTaken = true;
-            return true;
-        }
-
-        internal static bool TakeClick(string text)
-        {
-            if (click == null || text != click) return false;
             click = null;
             ClickTaken = true;
             return true;

@@ -6,7 +6,6 @@ using KSP.UI.Screens;
 using KSP.UI.Screens.DebugToolbar;
 using KSP.UI.Screens.DebugToolbar.Screens;
 using KSP.UI.Screens.DebugToolbar.Screens.Cheats;
-using KspStandIn;
 using UnityEngine;
 
 namespace KSP.UI.Screens
@@ -79,7 +78,6 @@ public class DialogGUIButton : DialogGUIBase
         onOptionSelected = onSelected;
         DismissOnSelect = dismissOnSelect;
     }
-    public DialogGUIButton(string optionText, Callback onSelected) : this(optionText, onSelected, true) { }
 }
 
 public class MultiOptionDialog
@@ -221,7 +219,6 @@ namespace UnityEngine.UI
         {
             readonly List<Action<bool>> listeners = new List<Action<bool>>();
             public void AddListener(Action<bool> a) { listeners.Add(a); }
-            public void RemoveListener(Action<bool> a) { listeners.Remove(a); }
             public void RemoveAllListeners() { listeners.Clear(); }
             public void Invoke(bool v) { foreach (Action<bool> a in listeners.ToList()) a(v); }
         }

@@ -23,13 +23,11 @@ namespace UnityEngine
         static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b) => Alive(a) ? Alive(b) && ReferenceEquals(a, b) : !Alive(b);
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object o) => o is Object u ? this == u : o == null && !Alive(this);
         public override int GetHashCode() => id;
         public override string ToString() => name + " (" + GetType().Name + ")";
 
         public static void Destroy(Object o) { if (Alive(o)) Engine.Doomed.Add(o); }
-        public static void Destroy(Object o, float t) { Destroy(o); }
         public static void DestroyImmediate(Object o) { Engine.DestroyNow(o); }
         public static void DontDestroyOnLoad(Object o)
         {
@@ -37,7 +35,6 @@ namespace UnityEngine
             if (go != null) go.transform.root.gameObject.keep = true;
         }
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null, true);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
         {
             GameObject src = original as GameObject ?? (original as Component)?.gameObject;
@@ -49,7 +46,6 @@ namespace UnityEngine
             Engine.Wake(copy);
             return (T)map[original];
         }
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => Engine.Find<T>(false);
     }
 
@@ -58,9 +54,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true, keep;
         public int layer;
-        public string tag = "Untagged";
         public Transform transform { get; private set; }
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -95,7 +89,6 @@ namespace UnityEngine
         }
         public T GetComponent<T>() => GetComponents<T>().FirstOrDefault();
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
         public T GetComponentInParent<T>()
         {
@@ -126,10 +119,8 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get { return gameObject.name; } set { gameObject.name = value; } }
-        public string tag { get { return gameObject.tag; } set { gameObject.tag = value; } }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
@@ -147,7 +138,6 @@ namespace UnityEngine
         public int childCount => children.Count;
         public Transform GetChild(int i) => children[i];
         public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-        public void SetParent(Transform p) { SetParent(p, true); }
         public void SetParent(Transform p, bool worldPositionStays)
         {
             Vector3 pos = position, scale = lossyScale;
@@ -196,7 +186,6 @@ namespace UnityEngine
         }
         public Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
         public Vector3 up => rotation * Vector3.up;
-        public Vector3 right => rotation * Vector3.right;
         public Vector3 forward => rotation * Vector3.forward;
         public void SetPositionAndRotation(Vector3 pos, Quaternion rot) { position = pos; rotation = rot; }
         public Vector3 TransformPoint(Vector3 p)
@@ -209,8 +198,6 @@ namespace UnityEngine
             Vector3 p = Quaternion.Inverse(localRotation) * ((parentT == null ? w : parentT.InverseTransformPoint(w)) - localPosition);
             return new Vector3(p.x / localScale.x, p.y / localScale.y, p.z / localScale.z);
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
     }
 
     public class Behaviour : Component
@@ -237,13 +224,11 @@ namespace UnityEngine
         internal readonly float seconds;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
 
     public class MonoBehaviour : Behaviour
     {
         internal bool awoken, started;
         internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-        public bool useGUILayout = true;
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             var c = new Coroutine();
@@ -252,9 +237,6 @@ namespace UnityEngine
             Engine.Step(c);
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c != null) c.done = true; }
-        public void StopAllCoroutines() { foreach (var c in coroutines) c.done = true; }
-        public static void print(object message) { Debug.Log(message); }
     }
 
     public class MeshFilter : Component { }
@@ -291,7 +273,6 @@ namespace UnityEngine
         public Color startColor = Color.white, endColor = Color.white;
         public int positionCount { get { return points.Length; } set { Array.Resize(ref points, value); } }
         public void SetPosition(int i, Vector3 p) { points[i] = p; }
-        public Vector3 GetPosition(int i) => points[i];
     }
 
     public class Collider : Component
@@ -312,7 +293,6 @@ namespace UnityEngine
     {
         public bool enabled;
         public float weight, normalizedTime;
-        public string name;
     }
     public class Animation : Behaviour
     {
@@ -336,13 +316,8 @@ namespace UnityEngine
         public Material(Shader shader) { this.shader = shader; name = shader != null ? shader.name : ""; }
         public Material(Material m) { shader = m.shader; name = m.name; props = new Dictionary<string, object>(m.props); }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return props.TryGetValue("_MainTex", out object t) ? (Texture)t : null; } set { props["_MainTex"] = value; } }
-        public int renderQueue = 2000;
-        public bool HasProperty(string n) => props.ContainsKey(n);
         public void SetColor(string n, Color c) { props[n] = c; }
         public Color GetColor(string n) => props.TryGetValue(n, out object c) ? (Color)c : Color.white;
-        public void SetFloat(string n, float f) { props[n] = f; }
-        public float GetFloat(string n) => props.TryGetValue(n, out object f) ? (float)f : 0f;
     }
     public class MaterialPropertyBlock
     {
@@ -351,11 +326,8 @@ namespace UnityEngine
         internal MaterialPropertyBlock(MaterialPropertyBlock b) { CopyFrom(b); }
         internal void CopyFrom(MaterialPropertyBlock b) { foreach (var kv in b.props) props[kv.Key] = kv.Value; }
         public void Clear() { props.Clear(); }
-        public bool isEmpty => props.Count == 0;
         public void SetColor(string n, Color c) { props[n] = c; }
-        public Color GetColor(string n) => props.TryGetValue(n, out object c) ? (Color)c : Color.clear;
         public void SetFloat(string n, float f) { props[n] = f; }
-        public float GetFloat(string n) => props.TryGetValue(n, out object f) ? (float)f : 0f;
     }
 
     public enum TextureFormat { ARGB32 = 5, RGBA32 = 4, RGB24 = 3 }
@@ -387,9 +359,7 @@ namespace UnityEngine
             }
         }
         public void SetPixel(int x, int y, Color c) { if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = c; }
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
         public void SetPixels(Color[] c) { pixels = (Color[])c.Clone(); }
-        public Color[] GetPixels() => (Color[])pixels.Clone();
         /// <summary>Uploads to the graphics card: nothing to do here.</summary>
         public void Apply() { }
     }
@@ -431,7 +401,7 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time, unscaledTime, deltaTime, unscaledDeltaTime, timeScale = 1f, realtimeSinceStartup;
+        public static float time, unscaledTime, deltaTime, realtimeSinceStartup;
         public static int frameCount;
     }
 
@@ -440,7 +410,6 @@ namespace UnityEngine
         public static void Log(object message) { Console.WriteLine("[log] " + message); }
         public static void LogWarning(object message) { Console.WriteLine("[warn] " + message); }
         public static void LogError(object message) { Console.WriteLine("[error] " + message); }
-        public static void LogException(Exception e) { Console.WriteLine("[error] " + e); }
     }
 }
 

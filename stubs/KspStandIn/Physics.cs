@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using KspStandIn;
 
 namespace UnityEngine
 {
@@ -16,10 +15,9 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics
@@ -32,8 +30,6 @@ namespace UnityEngine
             hit = all.OrderBy(h => h.distance).FirstOrDefault();
             return all.Length > 0;
         }
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) =>
-            RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, q);
 
         /// <summary>Every hit of the active colliders on the masked layers (spheres and oriented boxes) within the distance.</summary>
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal)
@@ -62,9 +58,7 @@ namespace UnityEngine
             double t = -along - Math.Sqrt(disc);
             if (t < 0) t = -along + Math.Sqrt(disc);
             if (t < 0) return false;
-            Vector3d p = (Vector3d)origin + d * t;
-            h.point = p;
-            h.normal = (p - c).normalized;
+            h.point = (Vector3d)origin + d * t;
             h.distance = (float)t;
             return true;
         }
@@ -76,20 +70,16 @@ namespace UnityEngine
             Vector3 o = t.InverseTransformPoint(origin), d = t.InverseTransformPoint(origin + dir) - o;
             Vector3 lo = b.center - b.size * 0.5f, hi = b.center + b.size * 0.5f;
             float tMin = 0f, tMax = float.MaxValue;
-            int axis = -1;
             for (int i = 0; i < 3; i++)
             {
                 if (Math.Abs(d[i]) < 1e-9f) { if (o[i] < lo[i] || o[i] > hi[i]) return false; continue; }
                 float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i];
                 if (t1 > t2) { float x = t1; t1 = t2; t2 = x; }
-                if (t1 > tMin) { tMin = t1; axis = i; }
+                tMin = Math.Max(tMin, t1);
                 tMax = Math.Min(tMax, t2);
                 if (tMin > tMax) return false;
             }
-            Vector3 n = Vector3.zero;
-            if (axis >= 0) n[axis] = d[axis] > 0 ? -1 : 1;
             h.point = origin + dir * tMin;
-            h.normal = axis >= 0 ? (t.rotation * n).normalized : -dir;
             h.distance = tMin;
             return true;
         }
@@ -99,7 +89,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main;
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1e6f;
+        public float fieldOfView = 60f;
         float Tan => (float)Math.Tan(fieldOfView * Mathf.Deg2Rad / 2);
         float Aspect => (float)Screen.width / Screen.height;
         public Ray ScreenPointToRay(Vector3 p)

@@ -2,7 +2,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -63,7 +62,6 @@ public class Orbit
 {
     public double inclination, eccentricity, semiMajorAxis, LAN, argumentOfPeriapsis, meanAnomalyAtEpoch, epoch;
     public CelestialBody referenceBody;
-    public Orbit() { }
     public Orbit(double inc, double e, double sma, double lan, double argPe, double mEp, double t, CelestialBody body)
     {
         inclination = inc; eccentricity = e; semiMajorAxis = sma; LAN = lan; argumentOfPeriapsis = argPe; meanAnomalyAtEpoch = mEp; epoch = t; referenceBody = body;
@@ -91,7 +89,6 @@ public class FlightGlobals : MonoBehaviour
         foreach (Vessel x in VesselsLoaded) x.Place();
         GameEvents.onVesselChange.Fire(v);
     }
-    public static bool SetActiveVessel(Vessel v) { ForceSetActiveVessel(v); return true; }
 
     /// <summary>Makes Sun, Kerbin (home, 600 km) and Mun (200 km) once; they live across scenes.</summary>
     internal static void MakeBodies()
@@ -145,7 +142,6 @@ public class Vessel : MonoBehaviour
 {
     public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
     public Guid id;
-    public uint persistentId;
     public string vesselName = "";
     public VesselType vesselType;
     public Situations situation;
@@ -157,11 +153,8 @@ public class Vessel : MonoBehaviour
     public ProtoVessel protoVessel;
     public bool isEVA => vesselType == VesselType.EVA;
     public bool LandedOrSplashed => Landed || Splashed;
-    public bool IsControllable => true;
     public List<ProtoCrewMember> GetVesselCrew() => parts.SelectMany(p => p.protoModuleCrew).ToList();
     public int GetCrewCount() => GetVesselCrew().Count;
-    public int GetCrewCapacity() => parts.Sum(p => p.CrewCapacity);
-    public Vector3d GetWorldPos3D() => transform.position;
     /// <summary>Tonnes: the parts' dry masses and their resources (amount times density).</summary>
     public float GetTotalMass() => parts.Sum(p => (p.partInfo?.mass ?? 0f) + (float)p.Resources.Sum(r => r.amount * (r.info?.density ?? 0f)));
 
@@ -218,7 +211,6 @@ public class ProtoPartSnapshot
 /// <summary>A vessel in the save (a VESSEL node); Load makes it a live Vessel in flight.</summary>
 public class ProtoVessel
 {
-    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     public Guid vesselID;
     public string vesselName = "";
     public VesselType vesselType;
@@ -428,15 +420,13 @@ public class KerbalRoster
     readonly List<ProtoCrewMember> crew = new List<ProtoCrewMember>();
     public ProtoCrewMember this[string name] => crew.FirstOrDefault(k => k.name == name);
     public IEnumerable<ProtoCrewMember> Crew => crew;
-    public int Count => crew.Count;
     public void Add(ProtoCrewMember k) { crew.Add(k); }
 }
 
 public class PartResourceDefinition
 {
-    public string name = "", displayName = "", abbreviation = "";
+    public string name = "", displayName = "";
     public float density;
-    public int id => name.GetHashCode();
 }
 
 public class PartResourceLibrary
@@ -453,7 +443,6 @@ public class PartResourceLibrary
         {
             var d = new PartResourceDefinition { name = n.GetValue("name") ?? "" };
             d.displayName = n.GetValue("displayName") ?? d.name;
-            d.abbreviation = n.GetValue("abbreviation") ?? d.name;
             n.TryGetValue("density", ref d.density);
             Instance.resourceDefinitions.Add(d);
         }
@@ -462,7 +451,7 @@ public class PartResourceLibrary
 
 public class AvailablePart
 {
-    public string name = "", title = "", TechRequired = "", category = "", description = "";
+    public string name = "", title = "";
     public float mass;
     public int CrewCapacity;
     public Part partPrefab;
@@ -483,9 +472,6 @@ public static class PartLoader
         {
             var ap = new AvailablePart { name = (n.GetValue("name") ?? "").Replace('_', '.'), partConfig = n };
             ap.title = n.GetValue("title") ?? ap.name;
-            ap.TechRequired = n.GetValue("TechRequired") ?? "";
-            ap.category = n.GetValue("category") ?? "";
-            ap.description = n.GetValue("description") ?? "";
             n.TryGetValue("mass", ref ap.mass);
             n.TryGetValue("CrewCapacity", ref ap.CrewCapacity);
             var go = new GameObject(ap.name);
@@ -504,7 +490,6 @@ public static class PartLoader
                 {
                     var dep = go.AddComponent<ModuleDeployablePart>();
                     dep.animationName = m.GetValue("animationName") ?? "";
-                    dep.moduleName = m.GetValue("name");
                 }
             LoadedPartsList.Add(ap);
         }
@@ -514,7 +499,7 @@ public static class PartLoader
 public class KSPEvent : Attribute
 {
     public string guiName = "";
-    public bool guiActive, guiActiveUnfocused, guiActiveEditor, externalToEVAOnly, active = true;
+    public bool guiActive, guiActiveUnfocused, active = true;
     public float unfocusedRange = 2f;
 }
 
@@ -527,12 +512,11 @@ public class BaseEvent
     public readonly string name;
     public string guiName;
     public bool guiActive, guiActiveUnfocused, active;
-    public float unfocusedRange;
     public BaseEvent(BaseEventList list, string name, BaseEventDelegate callback, KSPEvent attr)
     {
         this.name = name;
         this.callback = callback;
-        guiName = attr.guiName; guiActive = attr.guiActive; guiActiveUnfocused = attr.guiActiveUnfocused; active = attr.active; unfocusedRange = attr.unfocusedRange;
+        guiName = attr.guiName; guiActive = attr.guiActive; guiActiveUnfocused = attr.guiActiveUnfocused; active = attr.active;
     }
     public void Invoke() { callback(); }
 }
@@ -541,7 +525,6 @@ public class BaseEventList : IEnumerable<BaseEvent>
 {
     readonly List<BaseEvent> events = new List<BaseEvent>();
     public BaseEvent this[string name] => events.FirstOrDefault(e => e.name == name);
-    public int Count => events.Count;
     public void Add(BaseEvent e) { events.Add(e); }
     public IEnumerator<BaseEvent> GetEnumerator() => events.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => events.GetEnumerator();
@@ -553,27 +536,18 @@ public class PartResource
     public double amount, maxAmount;
     public bool flowState = true;
     public PartResourceDefinition info;
-    public Part part;
 }
 
 public class PartResourceList : IEnumerable<PartResource>
 {
     readonly List<PartResource> list = new List<PartResource>();
     public PartResource Get(string name) => list.FirstOrDefault(r => r.resourceName == name);
-    public bool Contains(string name) => Get(name) != null;
-    public int Count => list.Count;
-    public PartResource this[int i] => list[i];
     public void Add(PartResource r) { list.Add(r); }
     public IEnumerator<PartResource> GetEnumerator() => list.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => list.GetEnumerator();
 }
 
-public class PartModule : MonoBehaviour
-{
-    public string moduleName = "";
-    public Part part => GetComponent<Part>();
-    public Vessel vessel => part?.vessel;
-}
+public class PartModule : MonoBehaviour { }
 public class ModuleDeployablePart : PartModule
 {
     public string animationName = "";
@@ -583,13 +557,11 @@ public class Part : MonoBehaviour
 {
     public AvailablePart partInfo;
     public Vessel vessel;
-    public uint flightID;
     public int CrewCapacity;
     public List<ProtoCrewMember> protoModuleCrew = new List<ProtoCrewMember>();
     public PartResourceList Resources = new PartResourceList();
     public BaseEventList Events = new BaseEventList();
     public string partName => partInfo?.name ?? name;
-    public List<PartModule> Modules => GetComponents<PartModule>().ToList();
     public T FindModuleImplementing<T>() where T : class => GetComponents<T>().FirstOrDefault();
     public void AddCrewmember(ProtoCrewMember k) { if (!protoModuleCrew.Contains(k)) protoModuleCrew.Add(k); }
     public void RemoveCrewmember(ProtoCrewMember k) { protoModuleCrew.Remove(k); }
@@ -601,7 +573,7 @@ public class Part : MonoBehaviour
         go.name = s.partName;
         go.SetActive(true);
         Part p = go.GetComponent<Part>() ?? go.AddComponent<Part>();
-        p.partInfo = ap; p.vessel = v; p.flightID = s.flightID; p.CrewCapacity = ap?.CrewCapacity ?? 0;
+        p.partInfo = ap; p.vessel = v; p.CrewCapacity = ap?.CrewCapacity ?? 0;
         p.protoModuleCrew = new List<ProtoCrewMember>();
         p.Resources = new PartResourceList();
         p.Events = new BaseEventList();
@@ -611,7 +583,7 @@ public class Part : MonoBehaviour
             if (k != null) p.protoModuleCrew.Add(k);
         }
         foreach (ProtoPartResourceSnapshot r in s.resources)
-            p.Resources.Add(new PartResource { resourceName = r.resourceName, amount = r.amount, maxAmount = r.maxAmount, flowState = r.flowState, part = p, info = PartResourceLibrary.Instance?.GetDefinition(r.resourceName) });
+            p.Resources.Add(new PartResource { resourceName = r.resourceName, amount = r.amount, maxAmount = r.maxAmount, flowState = r.flowState, info = PartResourceLibrary.Instance?.GetDefinition(r.resourceName) });
         return p;
     }
 

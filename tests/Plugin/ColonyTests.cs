@@ -67,7 +67,7 @@ LINK
     [Fact]
     public void LoadDropsColonistsTheRosterNoLongerHas()
     {
-        var game = new Game();
+        var game = new Game(new ConfigNode());
         game.CrewRoster.Add(new ProtoCrewMember(ConfigNode.Parse("KERBAL\n{\nname = Jebediah Kerman\nstate = Available\n}").GetNode("KERBAL")));
         HighLogic.CurrentGame = game;
         try
