@@ -115,8 +115,7 @@ public class Game
     /// <summary>Writes the GAME node; live scenario modules write their own node first (OnSave), loaded vessels are backed up.</summary>
     public ConfigNode Save()
     {
-        foreach (ScenarioModule m in UnityEngine.Object.FindObjectsOfType<ScenarioModule>()) SaveScenario(m);
-        foreach (Vessel v in FlightGlobals.Vessels) v.BackupVessel();
+        Store();
         var n = new ConfigNode("GAME");
         n.AddValue("Mode", Mode.ToString());
         n.AddValue("Title", Title);
@@ -137,8 +136,14 @@ public class Game
         return n;
     }
 
-    /// <summary>Puts a live scenario module's OnSave output in its SCENARIO node.</summary>
-    public void SaveScenario(ScenarioModule m)
+    /// <summary>Puts the live scenario modules' OnSave output in their SCENARIO nodes and backs up the loaded vessels.</summary>
+    internal void Store()
+    {
+        foreach (ScenarioModule m in UnityEngine.Object.FindObjectsOfType<ScenarioModule>()) SaveScenario(m);
+        foreach (Vessel v in FlightGlobals.Vessels) v.BackupVessel();
+    }
+
+    void SaveScenario(ScenarioModule m)
     {
         string name = m.GetType().Name;
         ProtoScenarioModule p = scenarios.FirstOrDefault(s => s.moduleName == name);
@@ -176,9 +181,7 @@ public static class GamePersistence
         Directory.CreateDirectory(dir);
         string path = Path.Combine(dir, saveFileName + ".sfs");
         if (mode == SaveMode.ABORT && File.Exists(path)) return null;
-        var root = new ConfigNode();
-        root.AddNode(HighLogic.CurrentGame.Save());
-        root.Save(path);
+        KspStandIn.Host.SaveGame(path);
         return saveFileName;
     }
 

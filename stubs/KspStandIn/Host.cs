@@ -49,11 +49,7 @@ namespace KspStandIn
         {
             Game game = HighLogic.CurrentGame;
             GameEvents.onGameSceneLoadRequested.Fire(scene);
-            if (game != null)
-            {
-                foreach (ScenarioModule m in UnityEngine.Object.FindObjectsOfType<ScenarioModule>()) game.SaveScenario(m);
-                foreach (Vessel v in FlightGlobals.Vessels) v.BackupVessel();
-            }
+            game?.Store();
             Engine.DestroyScene();
             FlightGlobals.Vessels.Clear();
             FlightGlobals.ActiveVessel = null;
