@@ -38,16 +38,18 @@ namespace KspStandIn
 
         internal static T[] Find<T>(bool includeInactive) where T : Object
         {
-            var found = All(includeInactive).SelectMany(g => g.components.Where(c => !c.destroyed).Cast<Object>().Prepend(g)).OfType<T>();
-            return typeof(Component).IsAssignableFrom(typeof(T)) || typeof(T) == typeof(GameObject) ? found.ToArray() : found.Distinct().ToArray();
+            return All(includeInactive).SelectMany(g => g.components.Where(c => !c.destroyed).Cast<Object>().Prepend(g)).OfType<T>().ToArray();
         }
 
         internal static void Added(Component c)
         {
-            var b = c as MonoBehaviour;
-            if (b == null || !c.gameObject.activeInHierarchy) return;
-            b.awoken = true;
-            Send(b, "Awake");
+            if (c is MonoBehaviour b && c.gameObject.activeInHierarchy) Activate(b);
+        }
+
+        /// <summary>Awake the first time, then OnEnable when enabled.</summary>
+        static void Activate(MonoBehaviour b)
+        {
+            if (!b.awoken) { b.awoken = true; Send(b, "Awake"); }
             if (b.enabled && !b.destroyed) Send(b, "OnEnable");
         }
 
@@ -63,9 +65,8 @@ namespace KspStandIn
             foreach (GameObject g in go.Tree(false).ToList())
                 foreach (MonoBehaviour b in g.GetComponents<MonoBehaviour>())
                 {
-                    if (was) { if (b.enabled) Send(b, "OnDisable"); continue; }
-                    if (!b.awoken) { b.awoken = true; Send(b, "Awake"); }
-                    if (b.enabled && !b.destroyed) Send(b, "OnEnable");
+                    if (!was) Activate(b);
+                    else if (b.enabled) Send(b, "OnDisable");
                 }
         }
 
