@@ -56,7 +56,7 @@ public class ConfigNode
             case float f: return f.ToString("R", Inv);
             case double d: return d.ToString("R", Inv);
             case bool b: return b ? "True" : "False";
-            case Vector3 x: return WriteVector(x);
+            case Vector3 x: return Numbers(x.x, x.y, x.z);
             case Color c: return WriteColor(c);
             case Quaternion q: return KSPUtil.WriteQuaternion(q);
             case IFormattable i: return i.ToString(null, Inv);
@@ -79,7 +79,7 @@ public class ConfigNode
         catch (Exception) { return false; }
     }
 
-    static float[] Floats(string s, int min)
+    internal static float[] Floats(string s, int min)
     {
         float[] f = s.Split(',').Select(p => float.Parse(p.Trim(), NumberStyles.Float, Inv)).ToArray();
         if (f.Length < min) throw new FormatException("Expected " + min + " numbers in '" + s + "'");
@@ -87,8 +87,8 @@ public class ConfigNode
     }
     public static Vector3 ParseVector3(string s) { float[] f = Floats(s, 3); return new Vector3(f[0], f[1], f[2]); }
     public static Color ParseColor(string s) { float[] f = Floats(s, 3); return new Color(f[0], f[1], f[2], f.Length > 3 ? f[3] : 1f); }
-    public static string WriteVector(Vector3 v) => string.Join(",", new[] { v.x, v.y, v.z }.Select(f => f.ToString("R", Inv)));
-    public static string WriteColor(Color c) => string.Join(",", new[] { c.r, c.g, c.b, c.a }.Select(f => f.ToString("R", Inv)));
+    internal static string Numbers(params float[] f) => string.Join(",", f.Select(x => x.ToString("R", Inv)));
+    public static string WriteColor(Color c) => Numbers(c.r, c.g, c.b, c.a);
 
     /// <summary>Reads cfg text: "key = value" lines, named nodes in braces, // comments. The result holds the top level.</summary>
     public static ConfigNode Parse(string text)
@@ -247,15 +247,10 @@ public class GameDatabase
 
 public static class KSPUtil
 {
-    static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     /// <summary>The game's folder (the parent of GameData), with a trailing slash.</summary>
     public static string ApplicationRootPath = AppDomain.CurrentDomain.BaseDirectory;
-    public static string WriteQuaternion(Quaternion q) => string.Join(",", new[] { q.x, q.y, q.z, q.w }.Select(f => f.ToString("R", Inv)));
-    public static Quaternion ParseQuaternion(string s)
-    {
-        float[] f = s.Split(',').Select(p => float.Parse(p.Trim(), NumberStyles.Float, Inv)).ToArray();
-        return new Quaternion(f[0], f[1], f[2], f[3]);
-    }
+    public static string WriteQuaternion(Quaternion q) => ConfigNode.Numbers(q.x, q.y, q.z, q.w);
+    public static Quaternion ParseQuaternion(string s) { float[] f = ConfigNode.Floats(s, 4); return new Quaternion(f[0], f[1], f[2], f[3]); }
 
     /// <summary>Kerbin time: 6-hour days, 426-day years, "Year 1, Day 1 - 0h, 00m" at 0.</summary>
     public static string PrintDate(double ut, bool includeTime, bool includeSeconds = false)
