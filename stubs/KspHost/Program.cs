@@ -372,9 +372,7 @@ namespace KspHost
                 if (i.Text == "" && (i.Kind == GuiKind.Box || i.Kind == GuiKind.Texture || i.Kind == GuiKind.Label)) continue;
                 if (i.Window != window && i.Window != null && i.Kind != GuiKind.Window) Console.WriteLine("Window \"" + i.Window + "\"");
                 window = i.Window;
-                Rect r = i.Rect;
-                Console.WriteLine((i.Window != null && i.Kind != GuiKind.Window ? "  " : "") + i.Kind + " \"" + i.Text + "\"" + (i.Value != null ? " = " + i.Value : "")
-                    + (i.Enabled ? "" : " (disabled)") + string.Format(Inv, " at {0:0},{1:0} {2:0}x{3:0}", r.x, r.y, r.width, r.height));
+                Console.WriteLine((i.Window != null && i.Kind != GuiKind.Window ? "  " : "") + i);
             }
             Console.WriteLine("---");
         }

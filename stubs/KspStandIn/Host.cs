@@ -1,6 +1,7 @@
 // A stand-in's hooks for the host runner: what the last frame drew, and the player's input for the next one.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using KSP.UI.Screens;
@@ -119,8 +120,9 @@ namespace KspStandIn
         public string Text = "", Tooltip = "", Value, Window;
         public Rect Rect;
         public bool Enabled = true;
-        public override string ToString() =>
-            Kind + " \"" + Text + "\"" + (Value != null ? " = " + Value : "") + (Enabled ? "" : " (disabled)") + (Window != null ? " in \"" + Window + "\"" : "") + " " + Rect;
+        /// <summary>As the runner's gui command prints it.</summary>
+        public override string ToString() => Kind + " \"" + Text + "\"" + (Value != null ? " = " + Value : "") + (Enabled ? "" : " (disabled)")
+            + string.Format(CultureInfo.InvariantCulture, " at {0:0},{1:0} {2:0}x{3:0}", Rect.x, Rect.y, Rect.width, Rect.height);
     }
 
     public static class GuiRecord
