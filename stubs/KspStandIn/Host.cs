@@ -82,9 +82,8 @@ namespace KspStandIn
                 CelestialBody b = FlightGlobals.currentMainBody ?? FlightGlobals.GetHomeBody();
                 Vessel a = FlightGlobals.ActiveVessel;
                 Vector3 n = a != null ? (Vector3)b.GetSurfaceNVector(a.latitude, a.longitude) : Vector3.right;
-                Transform t = PlanetariumCamera.Camera.transform;
-                t.position = b.scaledBody.transform.position + n * (float)(4 * b.Radius / ScaledSpace.ScaleFactor);
-                t.rotation = Quaternion.LookRotation(-n, Math.Abs(n.y) > 0.99f ? Vector3.forward : Vector3.up);
+                PlanetariumCamera.Camera.transform.rotation = Quaternion.LookRotation(-n, Math.Abs(n.y) > 0.99f ? Vector3.forward : Vector3.up);
+                PlanetariumCamera.fetch.SetTarget(b.MapObject);
             }
         }
 
