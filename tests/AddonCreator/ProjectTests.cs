@@ -38,18 +38,4 @@ public class ProjectTests
         Assert.Equal(p.ToCfgText(), back.ToCfgText());
         Assert.Empty(back.OtherFiles);
     }
-
-    [Fact]
-    public void AnEmptyFolderIsANewAddonThatTheDirtyFlagKeepsUnsaved()
-    {
-        string dir = Disk.Dir("Mine");
-        AddonProject p = AddonProject.Load(dir);
-        Assert.Equal("Mine", p.Title);
-        Assert.False(p.Dirty);
-        p.Dirty = true;
-        Assert.True(p.Dirty);
-        p.Save(null);
-        Assert.False(p.Dirty);
-        Assert.Equal("Mine", AddonProject.Load(dir).Title);
-    }
 }

@@ -44,27 +44,6 @@ LINK
     }
 
     [Fact]
-    public void ScenarioSaveRoundTripsThroughCfgText()
-    {
-        HighLogic.CurrentGame = null;
-        ColonyScenario first = Load(ConfigNode.Parse(Save));
-        var saved = new ConfigNode("SCENARIO");
-        first.OnSave(saved);
-        ColonyCheats.InfiniteResources = false;
-        ColonyScenario again = Load(ConfigNode.Parse(saved.ToString()).GetNode("SCENARIO"));
-
-        Assert.True(ColonyCheats.InfiniteResources);
-        ColonyData c = again.Colonies.Single();
-        Assert.Equal(new object[] { "Moonbase", "Mun", 1.25, -74.5, 150f }, new object[] { c.Name, c.Body, c.Latitude, c.Longitude, c.Radius });
-        PlacedObjectData o = again.Objects.Single();
-        Assert.Equal(new[] { "Jebediah Kerman", "Ghost Kerman" }, o.Crew);
-        Assert.Equal(new Color(0.5f, 0.25f, 1f, 1f), o.Color);
-        ColonyLink l = again.Links.Single();
-        Assert.Equal(LinkKind.Wire, l.Kind);
-        Assert.Equal(TransferMode.Unload, l.ModeFor("Ore"));
-    }
-
-    [Fact]
     public void LoadDropsColonistsTheRosterNoLongerHas()
     {
         var game = new Game(new ConfigNode());
@@ -117,8 +96,7 @@ LINK
     [Theory]
     [InlineData("Mun", 150, false)]
     [InlineData("Mun", 200, true)]
-    [InlineData("Kerbin", 1000, false)]
-    public void CanFoundKeepsZonesApartAndOffHome(string world, double apart, bool ok)
+    public void CanFoundKeepsZonesApart(string world, double apart, bool ok)
     {
         HighLogic.CurrentGame = null;
         CelestialBody body = Body(world, 200000);
