@@ -11,7 +11,7 @@ using Xunit;
 // Jobs C1 to C11 through the Add-on Creator's main window, on a small KSP folder and add-on folder written here.
 public class MainFormTests : IDisposable
 {
-    readonly string root = Path.Combine(Path.GetTempPath(), "creator-" + Guid.NewGuid().ToString("N"));
+    readonly string root = Disk.Dir();
     readonly string ksp, addon;
     readonly MainForm form;
     string asked = "";
@@ -21,12 +21,12 @@ public class MainFormTests : IDisposable
     {
         ksp = Path.Combine(root, "KSP");
         addon = Path.Combine(root, "MyPack");
-        Write("KSP/GameData/Squad/Parts/part.cfg", "PART\n{\nname = test_Part\n}");
-        Write("KSP/GameData/Squad/Resources/TechTree.cfg", "TechTree\n{\nRDNode\n{\nid = start\ntitle = Start\n}\n}");
-        Write("KSP/GameData/ConstellationColonies/Core.cfg", "COLONY_RESOURCE\n{\nname = Ore\n}\n"
-            + "COLONY_STRUCTURE\n{\nname = Workshop\ncategory = Production\n}\nCOLONY_TECH\n{\nid = hydroponics\n}");
+        Disk.Write(root, "KSP/GameData/Squad/Parts/part.cfg", "PART\n{\nname = test_Part\n}",
+            "KSP/GameData/Squad/Resources/TechTree.cfg", "TechTree\n{\nRDNode\n{\nid = start\ntitle = Start\n}\n}",
+            "KSP/GameData/ConstellationColonies/Core.cfg", "COLONY_RESOURCE\n{\nname = Ore\n}\n"
+            + "COLONY_STRUCTURE\n{\nname = Workshop\ncategory = Production\n}\nCOLONY_TECH\n{\nid = hydroponics\n}",
+            "settings.txt", ksp);
         Directory.CreateDirectory(addon);
-        Write("settings.txt", ksp);
         MainForm.SettingsFile = Path.Combine(root, "settings.txt");
         form = new MainForm();
         form.Ask = (text, buttons) => { asked += text + "\n"; return answer; };
@@ -39,13 +39,6 @@ public class MainFormTests : IDisposable
         form.Close();
         form.Dispose();
         Directory.Delete(root, true);
-    }
-
-    void Write(string path, string text)
-    {
-        path = Path.Combine(root, path);
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        File.WriteAllText(path, text);
     }
 
     T Find<T>(string name, string page = null) where T : Control
@@ -95,7 +88,7 @@ public class MainFormTests : IDisposable
     public void C2_KspFolderChosenByHandIsScannedAndRemembered()
     {
         string other = Path.Combine(root, "KSP2");
-        Write("KSP2/GameData/Squad/p.cfg", "PART\n{\nname = other\n}");
+        Disk.Write(root, "KSP2/GameData/Squad/p.cfg", "PART\n{\nname = other\n}");
         form.ChooseFolder = title => other;
         Click("KSP folder...");
         Assert.True(GameCatalog.Current.PartExists("other"));
@@ -106,7 +99,7 @@ public class MainFormTests : IDisposable
     [Fact]
     public void C3_OpenReadsEveryColonyNodeAndTellsThePickers()
     {
-        Write("MyPack/Parts/a.cfg", "COLONY_STRUCTURE\n{\nname = MyPack_Dome\n}\nCOLONY_TECH\n{\nid = MyPack_Domes\n}");
+        Disk.Write(root, "MyPack/Parts/a.cfg", "COLONY_STRUCTURE\n{\nname = MyPack_Dome\n}\nCOLONY_TECH\n{\nid = MyPack_Domes\n}");
         Open(addon);
         Assert.Equal("MyPack_Dome  (MyPack_Dome)", Find<ListBox>("list", "Structures").Items.Cast<object>().Single().ToString());
         Assert.Contains("MyPack_Domes", Choices(new StructureDef(), "ColonyTech"));
@@ -141,7 +134,7 @@ public class MainFormTests : IDisposable
     [Fact]
     public void C6_StructuresAddDuplicateEditRemoveWithPickers()
     {
-        Write("MyPack/Models/dome.mu", "");
+        Disk.Write(root, "MyPack/Models/dome.mu", "");
         Open(addon);
         Click("Add", "Structures");
         var s = (StructureDef)Picked("Structures");
@@ -215,7 +208,7 @@ public class MainFormTests : IDisposable
     [Fact]
     public void C10_SaveDisablesOtherFilesAndChangesAreAskedAbout()
     {
-        Write("MyPack/Old.cfg", "COLONY_RESOURCE\n{\nname = MyPack_Gel\n}");
+        Disk.Write(root, "MyPack/Old.cfg", "COLONY_RESOURCE\n{\nname = MyPack_Gel\n}");
         Open(addon);
         AddonProject open = GameCatalog.Project;
         Find<TextBox>("Title").Text = "Gel Pack";
