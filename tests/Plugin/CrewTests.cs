@@ -102,7 +102,7 @@ experienceLevel = 5 }
         return output;
     }
 
-    static string Crew(ConfigNode game, string hab) => string.Join(",", game.GetNodes("SCENARIO").Single(n => n.GetValue("name") == "ColonyScenario")
+    static string Crew(ConfigNode game, string hab) => string.Join(",", KspRun.Scenario(game, "ColonyScenario")
         .GetNodes("OBJECT").Single(o => o.GetValue("id") == hab).GetValues("crew"));
 
     static ConfigNode[] Vessels(ConfigNode game) => game.GetNode("FLIGHTSTATE").GetNodes("VESSEL");

@@ -29,10 +29,9 @@ public class EconomyTests
     const string Tanker = "name = oreTank\nRESOURCE { name = Ore\namount = 300\nmaxAmount = 300 }";
 
     static string[] Guis(string output) => output.Split(new[] { "--- GUI" }, StringSplitOptions.None);
-    static ConfigNode Scenario(string sfs) => ConfigNode.Load(sfs).GetNode("GAME").GetNodes("SCENARIO").Single(n => n.GetValue("name") == "ColonyScenario");
+    static ConfigNode Scenario(string sfs, string name = "ColonyScenario") => KspRun.Scenario(ConfigNode.Load(sfs).GetNode("GAME"), name);
     static double Amount(string sfs, string id, string res, string key = "amount") => double.Parse(Scenario(sfs).GetNodes("OBJECT").Single(o => o.GetValue("id") == id)
         .GetNode("RESOURCES").GetNodes("RESOURCE").Single(r => r.GetValue("name") == res).GetValue(key), CultureInfo.InvariantCulture);
-    static string Saved(string sfs, string scenario) => ConfigNode.Load(sfs).GetNode("GAME").GetNodes("SCENARIO").Single(n => n.GetValue("name") == scenario).ToString();
 
     // K7: warping moves the stocks by the definitions' rates; the Resources and Structures panels show amounts, rates
     // and states.
@@ -55,8 +54,8 @@ public class EconomyTests
         Assert.Single(o.Split('\n'), l => l.StartsWith("[screen] Moonbase is out of Electric Charge."));
         Assert.Contains("Label \"Sunlight 100%\"", gui[4]);
         // The lab's science and funds were paid into the game.
-        Assert.Contains("funds = 2684\n", Saved(saved, "Funding"));
-        Assert.Contains("sci = 18\n", Saved(saved, "ResearchAndDevelopment"));
+        Assert.Contains("funds = 2684\n", Scenario(saved, "Funding").ToString());
+        Assert.Contains("sci = 18\n", Scenario(saved, "ResearchAndDevelopment").ToString());
     }
 
     // Three days away are caught up when the game loads; the cheat keeps every stock full through ten hours.
@@ -202,10 +201,10 @@ public class EconomyTests
     [Fact]
     public void EarningsArePaidInWholePointsAndLumps()
     {
-        Assert.Contains("sci = 0\n", Saved(Rules.Value[1], "ResearchAndDevelopment"));
-        Assert.Contains("funds = 0\n", Saved(Rules.Value[1], "Funding"));
+        Assert.Contains("sci = 0\n", Scenario(Rules.Value[1], "ResearchAndDevelopment").ToString());
+        Assert.Contains("funds = 0\n", Scenario(Rules.Value[1], "Funding").ToString());
         Assert.Contains("pendingFunds = 60.0", Scenario(Rules.Value[1]).ToString());
-        Assert.Contains("sci = 1\n", Saved(Rules.Value[2], "ResearchAndDevelopment"));
-        Assert.Contains("funds = 120\n", Saved(Rules.Value[2], "Funding"));
+        Assert.Contains("sci = 1\n", Scenario(Rules.Value[2], "ResearchAndDevelopment").ToString());
+        Assert.Contains("funds = 120\n", Scenario(Rules.Value[2], "Funding").ToString());
     }
 }

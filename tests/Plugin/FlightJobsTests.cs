@@ -45,7 +45,7 @@ public class FlightJobsTests
         Assert.Contains("Built Habitat for Kits 100, 4,000 funds.", o);
         Assert.Contains(" Material Kits   100 / 500 u", o);
         ConfigNode a = ConfigNode.Load(dir + "/a.sfs").GetNode("GAME");
-        Assert.Equal("2000", a.GetNodes("SCENARIO").Single(n => n.GetValue("name") == "Funding").GetValue("funds"));
+        Assert.Equal("2000", KspRun.Scenario(a, "Funding").GetValue("funds"));
         ConfigNode hab = a.GetNodes("SCENARIO").SelectMany(n => n.GetNodes("OBJECT")).First(n => n.GetValue("shape") == "Structure.Habitat");
         Assert.Equal(new[] { 90d, 90d }, new[] { "heading", "pitch" }.Select(k => System.Math.Round(double.Parse(hab.GetValue(k)))));
         Assert.Contains("Undid Habitat. Got back Kits 100, 4,000 funds.", o);

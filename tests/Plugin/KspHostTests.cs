@@ -85,7 +85,7 @@ capacity = 1000 } }
 	}
 }";
 
-    static ConfigNode Colonies(ConfigNode sfs) => sfs.GetNode("GAME").GetNodes("SCENARIO").Single(n => n.GetValue("name") == "ColonyScenario");
+    static ConfigNode Colonies(ConfigNode sfs) => KspRun.Scenario(sfs.GetNode("GAME"), "ColonyScenario");
     static string Key(ConfigNode n) => n.name + " " + (n.GetValue("id") ?? n.GetValue("name"));
 
     // Every value and node of want is in got (the economy's time stamp aside).

@@ -26,6 +26,9 @@ static class KspRun
         return output;
     }
 
+    // The SCENARIO node of that name in a GAME node.
+    public static ConfigNode Scenario(ConfigNode game, string name) => game.GetNodes("SCENARIO").Single(n => n.GetValue("name") == name);
+
     // A KSP folder holding a copy of the plug-in's folder (without settings of earlier runs) and the given files.
     public static string Root(params string[] files)
     {

@@ -123,7 +123,7 @@ public class OtherScenesTests
 
         Assert.Contains("Toggle \"Infinite Electricity\" = False at 40,126 300x24\n  Toggle \"Infinite Colony Resources\" = False", output);
         Assert.Contains("[screen] Infinite colony resources on", output);
-        ConfigNode colonies = ConfigNode.Load(saved).GetNode("GAME").GetNodes("SCENARIO").Single(n => n.GetValue("name") == "ColonyScenario");
+        ConfigNode colonies = KspRun.Scenario(ConfigNode.Load(saved).GetNode("GAME"), "ColonyScenario");
         Assert.Equal("True", colonies.GetValue("cheatInfiniteResources"));
         ConfigNode ore = colonies.GetNode("OBJECT").GetNode("RESOURCES").GetNode("RESOURCE");
         Assert.Equal(ore.GetValue("capacity"), ore.GetValue("amount"));
