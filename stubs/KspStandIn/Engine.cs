@@ -81,7 +81,7 @@ namespace KspStandIn
                 for (Type t = p.Key.GetType(); t != typeof(Component) && t != typeof(Object); t = t.BaseType)
                     foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
-                        if (f.IsInitOnly || f.Name == "awoken" || f.Name == "started" || f.Name == "coroutines") continue;
+                        if (f.IsInitOnly || f.Name == "awoken" || f.Name == "started") continue;
                         object v = f.GetValue(p.Key);
                         if (v is Object o && map.TryGetValue(o, out Object mapped)) v = mapped;
                         if (v is Array a) v = a.Clone();
