@@ -28,7 +28,6 @@ namespace KspStandIn
         /// <summary>Reads a .sfs save (its GAME node) into HighLogic.CurrentGame.</summary>
         public static Game LoadGame(string sfsPath)
         {
-            FlightGlobals.MakeBodies();
             HighLogic.SaveFolder = Path.GetFileName(Path.GetDirectoryName(Path.GetFullPath(sfsPath)));
             return HighLogic.CurrentGame = new Game(ConfigNode.Load(sfsPath).GetNode("GAME"));
         }
