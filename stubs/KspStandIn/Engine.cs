@@ -46,28 +46,18 @@ namespace KspStandIn
             if (c is MonoBehaviour b && c.gameObject.activeInHierarchy) Activate(b);
         }
 
-        /// <summary>Awake the first time, then OnEnable when enabled.</summary>
+        /// <summary>Awake, the first time its object is active.</summary>
         static void Activate(MonoBehaviour b)
         {
             if (!b.awoken) { b.awoken = true; Send(b, "Awake"); }
-            if (b.enabled && !b.destroyed) Send(b, "OnEnable");
         }
 
-        internal static void Enabled(Behaviour c, bool on)
-        {
-            if (c is MonoBehaviour b) Send(b, on ? "OnEnable" : "OnDisable");
-        }
-
-        /// <summary>Wakes or sends OnEnable/OnDisable to the behaviours below an object whose active state changed.</summary>
+        /// <summary>Wakes the behaviours below an object that became active.</summary>
         internal static void ActiveChanged(GameObject go, bool was)
         {
-            if (go.activeInHierarchy == was) return;
+            if (go.activeInHierarchy == was || was) return;
             foreach (GameObject g in go.Tree(false).ToList())
-                foreach (MonoBehaviour b in g.GetComponents<MonoBehaviour>())
-                {
-                    if (!was) Activate(b);
-                    else if (b.enabled) Send(b, "OnDisable");
-                }
+                foreach (MonoBehaviour b in g.GetComponents<MonoBehaviour>()) Activate(b);
         }
 
         internal static void Wake(GameObject go) { ActiveChanged(go, false); }

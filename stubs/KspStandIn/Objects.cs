@@ -206,7 +206,7 @@ namespace UnityEngine
         public bool enabled
         {
             get { return on; }
-            set { if (on == value) return; on = value; if (gameObject.activeInHierarchy) Engine.Enabled(this, value); }
+            set { on = value; }
         }
         public bool isActiveAndEnabled => on && gameObject.activeInHierarchy;
     }
