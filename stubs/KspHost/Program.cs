@@ -187,13 +187,19 @@ namespace KspHost
             else if (a.Length == 4 && FlightGlobals.GetBodyByName(a[1]) is CelestialBody body)
             {
                 double lat = D(a[2]), lon = D(a[3]), alt = body.TerrainAltitude(lat, lon);
-                if (!MouseAt(body.GetWorldSurfacePosition(lat, lon, alt)) && !MapView.MapIsEnabled && Camera.main != null)
+                Vector3d w = body.GetWorldSurfacePosition(lat, lon, alt);
+                string at = body.bodyName + " " + a[2] + " " + a[3];
+                if (Map && PlanetariumCamera.Camera != null && Vector3d.Dot(body.GetSurfaceNVector(lat, lon), (Vector3d)PlanetariumCamera.Camera.transform.position * ScaledSpace.ScaleFactor - w) < 0)
+                    Console.WriteLine(at + " is on the far side of " + body.bodyName);
+                else if (MouseAt(w)) { }
+                else if (!Map && Camera.main != null)
                 {
                     // Off screen: the camera is moved to look down on the point, as the player would.
                     Host.LookDown(body, lat, lon, alt + 200);
-                    Console.WriteLine("camera moved over " + body.bodyName + " " + a[2] + " " + a[3]);
-                    MouseAt(body.GetWorldSurfacePosition(lat, lon, alt));
+                    Console.WriteLine("camera moved over " + at);
+                    MouseAt(w);
                 }
+                else Console.WriteLine(at + " is not on screen");
             }
             else
             {
@@ -205,12 +211,15 @@ namespace KspHost
             Frames(1);
         }
 
-        /// <summary>Puts the mouse over a world point, seen through the flight camera or, in map view, the map's.</summary>
+        /// <summary>True where the scene shows the map: map view and the Tracking Station.</summary>
+        static bool Map => MapView.MapIsEnabled || HighLogic.LoadedScene == GameScenes.TRACKSTATION;
+
+        /// <summary>Puts the mouse over a world point, seen through the flight camera or, where the map shows, the map's.</summary>
         static bool MouseAt(Vector3d world)
         {
-            Camera cam = MapView.MapIsEnabled ? PlanetariumCamera.Camera : Camera.main;
+            Camera cam = Map ? PlanetariumCamera.Camera : Camera.main;
             if (cam == null) return false;
-            Vector3 p = cam.WorldToScreenPoint(MapView.MapIsEnabled ? world / ScaledSpace.ScaleFactor : world);
+            Vector3 p = cam.WorldToScreenPoint(Map ? world / ScaledSpace.ScaleFactor : world);
             if (p.z <= 0 || p.x < 0 || p.y < 0 || p.x > Screen.width || p.y > Screen.height) return false;
             HostInput.MouseTo(p.x, Screen.height - p.y);
             Console.WriteLine(string.Format(Inv, "mouse at {0:0},{1:0}", p.x, Screen.height - p.y));

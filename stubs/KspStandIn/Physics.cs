@@ -67,7 +67,8 @@ namespace UnityEngine
         {
             h = default(RaycastHit);
             Transform t = b.transform;
-            Vector3 o = t.InverseTransformPoint(origin), d = t.InverseTransformPoint(origin + dir) - o;
+            Vector3 o = t.InverseTransformPoint(origin), s = t.lossyScale, d = Quaternion.Inverse(t.rotation) * dir;
+            d = new Vector3(d.x / s.x, d.y / s.y, d.z / s.z);
             Vector3 lo = b.center - b.size * 0.5f, hi = b.center + b.size * 0.5f;
             float tMin = 0f, tMax = float.MaxValue;
             for (int i = 0; i < 3; i++)

@@ -75,7 +75,7 @@ public class EconomyTests
     public void CableAndWireToolsJoinAndRemove()
     {
         string[] click = { "Wire", "_o3", "_o2", "Cable", "_o1", "_o7", "_o4", "_o1", "Tanker" };
-        string o = KspRun.Run(Game(Colony + Obj("o7", "Warehouse", "0.1", "-74.44"), Rover + Vessel("Tanker", "0.0997", "-74.5", Tanker)), "FLIGHT",
+        string o = KspRun.Run(Game(Colony + Obj("o7", "Warehouse", "0.1", "-74.44"), Rover + Vessel("Tanker", "0.088", "-74.5", Tanker)), "FLIGHT",
             "frames 5\ntoolbar 1\nclick Construction mode*\n" + string.Concat(click.Select(c => c.StartsWith("_") || c == "Tanker"
                 ? "mouse over " + c + "\nmouse down\nmouse up\ngui\n" : "click " + c + "\n")));
         string[] gui = Guis(o);
