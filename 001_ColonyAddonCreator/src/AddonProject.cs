@@ -46,7 +46,7 @@ namespace ColonyAddonCreator
         {
             AddonProject p = new AddonProject();
             p.FolderPath = folder;
-            p.Title = Path.GetFileName(folder);
+            p.Title = p.FolderName;
             // Subfolders are included, and paths are sorted so files are read in the same order
             // each time. When several files have a COLONY_ADDON head, the last one read wins.
             // Disabled files no longer end in .cfg and are not picked up.

@@ -50,8 +50,8 @@ namespace ColonyAddonCreator
                 foreach (TechDef d in p.Techs)
                 {
                     // Installed nodes were added first, so a project node reusing an installed id
-                    // is not shown.
-                    if (!seen.Add(d.Id)) continue;
+                    // is not shown; nor is one with no id yet.
+                    if (d.Id == null || !seen.Add(d.Id)) continue;
                     all.Add(new TechLayoutNode
                     {
                         Id = d.Id, Title = d.Title, Folder = mine,

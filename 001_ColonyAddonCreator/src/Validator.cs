@@ -142,7 +142,7 @@ namespace ColonyAddonCreator
                 if (game.OtherStructureOwner(s.Name, p.FolderPath, out owner))
                     err(who + ": the name is already used by " + owner
                         + ". Structure names must be unique across every add-on.");
-                else if (!s.Name.StartsWith(p.FolderName, StringComparison.OrdinalIgnoreCase))
+                else if (!(s.Name ?? "").StartsWith(p.FolderName, StringComparison.OrdinalIgnoreCase))
                     tip(who + ": start the name with your add-on's name (e.g. " + p.FolderName + "_" + s.Name
                         + ") so no other add-on can clash with it. Do it before anyone builds it.");
                 if (string.IsNullOrWhiteSpace(s.Title))
@@ -293,7 +293,7 @@ namespace ColonyAddonCreator
                 string owner;
                 if (game.OtherTechOwner(t.Id, p.FolderPath, out owner))
                     err(who + ": the id is already used by " + owner + ". Colony tech ids must be unique across every add-on.");
-                else if (!t.Id.StartsWith(p.FolderName, StringComparison.OrdinalIgnoreCase))
+                else if (!(t.Id ?? "").StartsWith(p.FolderName, StringComparison.OrdinalIgnoreCase))
                     tip(who + ": start the id with your add-on's name (e.g. " + p.FolderName + "_" + t.Id
                         + ") so no other add-on can clash with it.");
                 if (string.IsNullOrWhiteSpace(t.Title)) err(who + ": give it a title.");

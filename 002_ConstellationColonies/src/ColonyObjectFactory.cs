@@ -261,13 +261,10 @@ namespace ConstellationColonies
         private static void AdjustForModelChanges(CelestialBody body, PlacedObjectData d)
         {
             StructureDefinition def = StructureFor(d.Shape);
-            if (def == null || !def.PartAvailable)
-            {
-                return;
-            }
             // A missing or zero saved scale is taken as 1.
             float modelScale = d.ModelScale > 0f ? d.ModelScale : 1f;
-            if (Mathf.Abs(modelScale - def.EffectiveScale) > 0.0001f)
+            // Only a structure whose part is available has a model whose scale can change.
+            if (def != null && def.PartAvailable && Mathf.Abs(modelScale - def.EffectiveScale) > 0.0001f)
             {
                 // Half the change in height is added so the bottom stays where it was. With base
                 // height 2, size 1 and scale going 1 to 1.5, the altitude rises by 0.5.
@@ -275,8 +272,7 @@ namespace ConstellationColonies
                 d.ModelScale = def.EffectiveScale;
             }
 
-            // This is reached only for a structure whose part is available, because other shapes
-            // returned above.
+            // Every shape is grounded, a grey box or plain shape as well as a structure's model.
             if (d.NeedsGrounding)
             {
                 // Sit it on the terrain.

@@ -131,7 +131,10 @@ namespace ConstellationColonies
                 if (skin == null || Lost())
                 {
                     // Build refills the list through Keep. Old entries would be destroyed
-                    // textures, and Lost() would then return true on every access.
+                    // textures, and Lost() would then return true on every access. What is left of
+                    // the old skin is destroyed, so it doesn't stay in memory.
+                    foreach (Texture2D t in made) if (t != null) UnityEngine.Object.Destroy(t);
+                    if (skin != null) UnityEngine.Object.Destroy(skin);
                     made.Clear();
                     skin = Build();
                     // This goes up once per rebuild, so a cache holding an older number knows its
@@ -324,9 +327,9 @@ namespace ConstellationColonies
             {
                 for (int x = 0; x < size; ++x)
                 {
-                    // Row 0 gets top and row size-1 gets bottom, so size must be at least 2. With
-                    // size 1 this divides 0 by 0.
-                    Color fill = Color.Lerp(top, bottom, (float)y / (size - 1));
+                    // Row 0 is a texture's bottom row, so it gets bottom and row size-1 gets top, as
+                    // in RoundRect; size must be at least 2. With size 1 this divides 0 by 0.
+                    Color fill = Color.Lerp(bottom, top, (float)y / (size - 1));
                     // The noise is at most ±0.015 per channel, and alpha is left alone.
                     float noise = (float)(random.NextDouble() - 0.5) * 0.03f;
                     fill = new Color(fill.r + noise, fill.g + noise, fill.b + noise, fill.a);

@@ -45,7 +45,8 @@ namespace ConstellationColonies
             {
                 // Each sample sits at the middle of its slice of the window.
                 double t = start + window * (i + 0.5) / n;
-                // Longitude advances 360 degrees per solar day measured from absolute time t.
+                // Longitude advances 360 degrees per solar day from now; t is counted from now, as
+                // the economy passes start.
                 double lon = c.Longitude + 360.0 * t / day;
                 sum += System.Math.Max(0d, Vector3d.Dot(body.GetSurfaceNVector(c.Latitude, lon), toSun));
             }

@@ -182,8 +182,6 @@ namespace ConstellationColonies
         static void AutoPlace(ColonyTechNode n, HashSet<string> placed)
         {
             if (placed.Contains(n.Id)) return;
-            // Marked before its parents are placed, so each node is placed only once.
-            placed.Add(n.Id);
             if (n.PositionSet) return;
 
             float col = 0;
@@ -198,6 +196,9 @@ namespace ConstellationColonies
             while (all.Any(o => o != n && placed.Contains(o.Id) && Math.Abs(o.Column - col) < 0.5f && Math.Abs(o.Row - row) < 0.5f)) row += 1;
             n.Column = col;
             n.Row = row;
+            // Marked once placed, so each node is placed only once and a node not yet placed
+            // blocks no cell. BreakLoops has run, so the parents' recursion ends.
+            placed.Add(n.Id);
         }
 
         static KeyValuePair<string, string> Pair(string folder, string text)

@@ -37,6 +37,17 @@ public class ValidatorTests
         Assert.DoesNotContain(Validator.Check(p, game), i => i.Text.Contains("GameData"));
     }
 
+    [Fact]
+    public void AnUnsetNameOrIdIsReportedNotThrown()
+    {
+        AddonProject p = AddonProject.Load(Disk.Write(Disk.Dir("Mine"), "ColonyAddon.cfg", Head));
+        p.Structures.Add(new StructureDef { Name = null, Part = "big_tank" });
+        p.Techs.Add(new TechDef { Id = null });
+        List<Issue> issues = Validator.Check(p, Disk.Game);
+        Assert.Contains(issues, i => i.Text.Contains("(): the name should only use"));
+        Assert.Contains(issues, i => i.Text.Contains("(): the id should only use"));
+    }
+
     [Theory]
     // The add-on
     [InlineData("", IssueLevel.Warning, "has no structures, resources")]

@@ -59,6 +59,19 @@ capacity = 1000 } }
 amount = 20
 capacity = 1000 } }
 		}
+		OBJECT
+		{
+			id = o3
+			colony = c1
+			shape = Structure.Gone
+			body = Mun
+			lat = 0.1
+			lon = -74.51
+			alt = 500
+			size = 1
+			modelScale = 1
+			ground = True
+		}
 		LINK
 		{
 			id = l1
@@ -107,6 +120,11 @@ capacity = 1000 } }
         string output = KspRun.Run(Save, "FLIGHT", "frames 30\nsave " + saved + "\n");
 
         Assert.True(File.Exists(saved), output);
-        AssertHolds(Colonies(ConfigNode.Parse(Save)), Colonies(ConfigNode.Load(saved)));
+        ConfigNode want = Colonies(ConfigNode.Parse(Save)), got = Colonies(ConfigNode.Load(saved));
+        want.nodes.RemoveAll(n => n.GetValue("id") == "o3");
+        AssertHolds(want, got);
+        ConfigNode cube = got.GetNodes("OBJECT").Single(n => n.GetValue("id") == "o3");
+        // A building flagged for grounding sits on the ground even when no add-on defines it: its grey box, 2 high on ground at 0, is centred at 1 - 0.05.
+        Assert.Equal("0.95 ", cube.GetValue("alt") + " " + cube.GetValue("ground"));
     }
 }
