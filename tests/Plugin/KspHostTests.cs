@@ -123,8 +123,8 @@ capacity = 1000 } }
         ConfigNode want = Colonies(ConfigNode.Parse(Save)), got = Colonies(ConfigNode.Load(saved));
         want.nodes.RemoveAll(n => n.GetValue("id") == "o3");
         AssertHolds(want, got);
-        ConfigNode cube = got.GetNodes("OBJECT").Single(n => n.GetValue("id") == "o3");
+        ConfigNode gone = got.GetNodes("OBJECT").Single(n => n.GetValue("id") == "o3");
         // A building flagged for grounding sits on the ground even when no add-on defines it: its grey box, 2 high on ground at 0, is centred at 1 - 0.05.
-        Assert.Equal("0.95 ", cube.GetValue("alt") + " " + cube.GetValue("ground"));
+        Assert.Equal("0.95 ", gone.GetValue("alt") + " " + gone.GetValue("ground"));
     }
 }
