@@ -12,7 +12,7 @@ namespace ColonyAddonCreator
         static readonly Regex TagChars = new Regex(@"^[a-z0-9_-]+$");
 
         // Compares two versions dot by dot (1.10 is newer than 1.9).
-        static int AddonRegistry_Compare(string a, string b)
+        static int CompareVersions(string a, string b)
         {
             string[] x = (a ?? "").Split('.');
             string[] y = (b ?? "").Split('.');
@@ -53,7 +53,7 @@ namespace ColonyAddonCreator
             bool needs020 = p.Reskins.Count > 0
                 || p.Structures.Any(x => x.Solar || x.SciencePerHour > 0 || x.FundsPerHour > 0)
                 || p.Resources.Any(x => x.Alert);
-            if (needs020 && AddonRegistry_Compare(p.MinCoreVersion, "0.20") < 0)
+            if (needs020 && CompareVersions(p.MinCoreVersion, "0.20") < 0)
                 warn("You use 0.20 features (reskins, solar, science, funds or alerts). Set Needs Core version to 0.20 on the Add-on tab.");
 
             // Reskins: the building must exist (installed, or added by this add-on) and the model / part / icon must resolve.
@@ -221,7 +221,7 @@ namespace ColonyAddonCreator
                 // Tags and spawn points need Core 0.27. The tip below still runs whatever version
                 // is set.
                 if ((s.TagList.Any() || s.SpawnPoints.Count > 0)
-                    && AddonRegistry_Compare(p.MinCoreVersion, "0.27") < 0)
+                    && CompareVersions(p.MinCoreVersion, "0.27") < 0)
                     warn(who + ": tags and spawn points need Constellation Colonies 0.27. Set Needs Core version to 0.27 on the Add-on tab.");
                 if (s.TagList.Any())
                     tip(who + ": tags (" + string.Join(", ", s.TagList.ToArray()) + ") do nothing by themselves. A plugin add-on with its own DLL uses them.");
@@ -274,7 +274,7 @@ namespace ColonyAddonCreator
         {
             bool hasNodes = p.Techs.Count > 0;
             bool usesTech = p.Structures.Any(s => !string.IsNullOrWhiteSpace(s.ColonyTech));
-            if ((hasNodes || usesTech) && AddonRegistry_Compare(p.MinCoreVersion, "0.26") < 0)
+            if ((hasNodes || usesTech) && CompareVersions(p.MinCoreVersion, "0.26") < 0)
                 warn("Colony tech nodes (and a building's Colony tech) need Constellation Colonies 0.26. "
                     + "Set Needs Core version to 0.26 on the Add-on tab.");
             if (p.Techs.Count == 0) return;
