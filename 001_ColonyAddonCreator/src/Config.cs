@@ -96,7 +96,7 @@ namespace ColonyAddonCreator
     /// same line as a brace.</summary>
     public static class Cfg
     {
-        /// <summary>Parses cfg text into a tree whose root is an unnamed node
+        /// <summary>Parses cfg text into a tree whose root is a node named "root"
         /// holding the top-level blocks.</summary>
         public static CfgNode Parse(string text)
         {

@@ -5,7 +5,7 @@ namespace ColonyAddonCreator {
     public enum IssueLevel { Error, Warning, Tip }
 
     /// <summary>
-    /// Which network a receptacle optionally accepts.
+    /// Which network carries a resource between buildings.
     /// </summary>
     public enum Network { Cable, Wire }
 }

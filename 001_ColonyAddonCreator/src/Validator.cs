@@ -103,7 +103,7 @@ namespace ColonyAddonCreator
             if (game.KspFound && !game.IsInGameData(p.FolderPath))
                 tip("The add-on folder isn't in KSP's GameData. Use Install to copy it there to try it in the game.");
 
-            // Every resource the add-on can use: its own, this version and any other add-on.
+            // Every resource the add-on can use: its own, the Core's and any other add-on's.
             var known = new HashSet<string>(game.ResourceNames(p.FolderPath));
             foreach (ResourceDef r in p.Resources)
             {
