@@ -165,7 +165,7 @@ namespace ConstellationColonies
 
         // Tech tree
         private bool techWindow = false;
-        private Rect techRect = new Rect(380, 240, 720, 10);
+        private Rect techRect = new Rect(380, 240, TechWindowWidth, 10);
         private bool bringTechToFront = false;
         private bool techRectLoaded = false;
         private int techTab = 0;              // 0 = colony tree, 1 = save tree
@@ -718,11 +718,11 @@ namespace ConstellationColonies
                 GUILayout.Label(title + "   " + h.Crew.Count + " / " + capacity, habTitle);
                 for (int s = 0; s < capacity; s++)
                 {
-                    // Rows open on s % 4 and close on s % SlotsPerRow, so the literal 4 has to
-                    // equal SlotsPerRow or the horizontal groups won't pair up. With 6 seats, row
+                    // Rows open on s % SlotsPerRow == 0 and close on s % SlotsPerRow == SlotsPerRow - 1,
+                    // so the horizontal groups pair up. With 6 seats, row
                     // one holds seats 0 to 3 and row two holds 4 and 5, closed early by the s ==
                     // capacity - 1 test.
-                    if (s % 4 == 0) GUILayout.BeginHorizontal();
+                    if (s % SlotsPerRow == 0) GUILayout.BeginHorizontal();
                     Rect r = GUILayoutUtility.GetRect(SlotWidth, SlotHeight,
                         GUILayout.Width(SlotWidth), GUILayout.Height(SlotHeight));
                     if (e.type != EventType.Layout)
