@@ -231,7 +231,7 @@ namespace ConstellationColonies
         /// The bar sits below the toolbar button row, scaled with the UI. At UI_SCALE 1 its top is
         /// round(70) + 4 = 74 px; at 1.5 it is 109; any scale below 0.5 counts as 0.5, giving 39.
         /// </summary>
-        private static float BarTop => Mathf.Round(TabWidth *
+        private static float BarTop => Mathf.Round(70f *
             Mathf.Max(0.5f, GameSettings.UI_SCALE)) + 4f;
         /// <summary>
         /// At most 1000 px wide, with 12 px kept free on each side: 776 on an 800-px screen.
@@ -394,7 +394,7 @@ namespace ConstellationColonies
         // a panel can open under it.
         private bool BarButtonFor(string key, string label, string tip, bool on)
         {
-            GUILayout.BeginVertical(GUILayout.Width(BarHeight));
+            GUILayout.BeginVertical(GUILayout.Width(56f));
             Color before = GUI.color;
             if (key == "build") GUI.color = on
                 ? new Color(1f, 0.7f, 0.45f) : new Color(1f, 0.92f, 0.6f);
@@ -1803,7 +1803,7 @@ namespace ConstellationColonies
                 ColonySkin.Skin.button, GUILayout.Width(64f), GUILayout.Height(40f));
             GUILayout.FlexibleSpace();
 
-            if (GUILayout.Button("Exit", exitStyle, GUILayout.Width(TabWidth), GUILayout.Height(40f)))
+            if (GUILayout.Button("Exit", exitStyle, GUILayout.Width(70f), GUILayout.Height(40f)))
                 ExitConstructionMode();
             GUILayout.EndHorizontal();
             GUILayout.EndArea();
@@ -1910,7 +1910,7 @@ namespace ConstellationColonies
             // Rows are 104 px, plus 10, capped at 300: seven parts make three rows, or 322, which
             // shows as 300.
             partsScroll = GUILayout.BeginScrollView(partsScroll,
-                GUILayout.Height(Mathf.Min(PanelWidth, 104f * Mathf.Ceil(shapes.Count / (float)perRow) + 10f)));
+                GUILayout.Height(Mathf.Min(300f, 104f * Mathf.Ceil(shapes.Count / (float)perRow) + 10f)));
             for (int row = 0; row * perRow < shapes.Count; row++)
             {
                 GUILayout.BeginHorizontal();
@@ -2065,7 +2065,7 @@ namespace ConstellationColonies
             Vessel v = FlightGlobals.ActiveVessel;
             if (v != null && !v.LandedOrSplashed) GUILayout.Label("Your vessel must be landed to build.", WarningStyle);
             // Keeps the last lines clear of the bottom of the panel.
-            GUILayout.Space(TabWidth);
+            GUILayout.Space(70f);
         }
 
         // Keys go to the search box while it's focused.
