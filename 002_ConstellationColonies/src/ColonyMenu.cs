@@ -1918,7 +1918,7 @@ namespace ConstellationColonies
                 {
                     string shape = shapes[row * perRow + col];
                     bool isStructure = ColonyObjectFactory.IsStructure(shape);
-                    string dim = TooltipFor(shape);
+                    string tip = TooltipFor(shape);
 
                     GUILayout.BeginVertical(GUILayout.Width(66f));
                     bool active = tool == Tool.Place && selectedShape == shape && dropper.Armed;
@@ -1930,7 +1930,7 @@ namespace ConstellationColonies
                         ColonyObjectFactory.StructureFor(shape)) != null)
                         GUI.color = new Color(1f, 0.55f, 0.5f);
                     bool clicked = GUILayout.Toggle(active,
-                        new GUIContent(ColonyIcons.ForShape(shape), dim), ColonySkin.Skin.button,
+                        new GUIContent(ColonyIcons.ForShape(shape), tip), ColonySkin.Skin.button,
                         GUILayout.Width(TileSize), GUILayout.Height(TileSize));
                     GUI.color = before;
                     // A click on a tile picks it, and a click on the active tile puts it back.
@@ -2178,8 +2178,8 @@ namespace ConstellationColonies
             if (tool != Tool.Place || !dropper.Armed || placeHint.Length == 0 || MouseOverEditorUI()) return;
             Vector2 m = Event.current.mousePosition;
             GUIContent c = new GUIContent(placeHint);
-            Vector2 size = smallStyle.CalcSize(c);
-            float w = Mathf.Min(320f, size.x + 16f);
+            Vector2 textSize = smallStyle.CalcSize(c);
+            float w = Mathf.Min(320f, textSize.x + 16f);
             float h = smallStyle.CalcHeight(c, w - 12f) + 8f;
             Rect r = new Rect(m.x + 22f, m.y + 18f, w, h);
             // Flips to the left of the cursor when it would run past the right edge.
@@ -2525,7 +2525,7 @@ namespace ConstellationColonies
             int cables = scenario.LinksOf(d).Count(l => l.Kind == LinkKind.Cable);
             int wires = scenario.LinksOf(d).Count(l => l.Kind == LinkKind.Wire);
             int attached = ColonyEconomy.AttachedTo(d);
-            StructureState txState = ColonyEconomy.StateOf(d);
+            StructureState state = ColonyEconomy.StateOf(d);
 
             int seats = ColonyCrew.CapacityOf(d);
             // Ceiling division: 12 seats at 10 per row make 2 rows.
@@ -2545,7 +2545,7 @@ namespace ConstellationColonies
             GUI.Box(r, GUIContent.none);
             GUILayout.BeginArea(new Rect(r.x + 8f, r.y + 6f, r.width - 16f, r.height - 10f));
             GUILayout.Label(def != null ? def.Title : ColonyObjectFactory.DisplayName(d.Shape), infoTitleStyle);
-            GUILayout.Label((txState != null ? txState.Note : "Starting") + "   -   "
+            GUILayout.Label((state != null ? state.Note : "Starting") + "   -   "
                 + Plural(cables, "cable") + ", " + Plural(wires, "wire")
                 + (attached > 0 ? ", attached to " + Plural(attached, "building") : ""), infoTextStyle);
             foreach (string line in pluginLines)
@@ -2584,8 +2584,8 @@ namespace ConstellationColonies
             GUI.color = before;
             foreach (string name in d.Crew)
             {
-                string status = ColonyCrew.TraitAndLevel(name);
-                GUILayout.Label(name + (status.Length > 0 ? "  -  " + status : ""), infoTextStyle);
+                string traitAndLevel = ColonyCrew.TraitAndLevel(name);
+                GUILayout.Label(name + (traitAndLevel.Length > 0 ? "  -  " + traitAndLevel : ""), infoTextStyle);
             }
         }
 
@@ -2644,13 +2644,13 @@ namespace ConstellationColonies
         {
             Vector2 m = new Vector2(Input.mousePosition.x, Screen.height - Input.mousePosition.y);
             // The action lock holds only while the mouse is over the open menu.
-            bool open = ActionMenuOpen && !UIHidden && actionRect.Contains(m);
+            bool mouseOver = ActionMenuOpen && !UIHidden && actionRect.Contains(m);
             bool locked = InputLockManager.GetControlLock(ActionLockId) != ControlTypes.NONE;
-            if (open && !locked)
+            if (mouseOver && !locked)
                 InputLockManager.SetControlLock(ControlTypes.ALL_SHIP_CONTROLS
                     | ControlTypes.MAIN_MENU | ControlTypes.QUICKSAVE
                     | ControlTypes.QUICKLOAD | ControlTypes.MANNED_CAMERA, ActionLockId);
-            else if (!open && locked) InputLockManager.RemoveControlLock(ActionLockId);
+            else if (!mouseOver && locked) InputLockManager.RemoveControlLock(ActionLockId);
 
             if (ActionMenuOpen)
             {
@@ -3159,11 +3159,11 @@ namespace ConstellationColonies
         // The crew panel: who lives where, and the button for the crew window.
         private void DrawCrew(ColonyScenario scenario)
         {
-            var beds = scenario.ObjectsIn(colony).Where(o => ColonyCrew.CapacityOf(o) > 0).ToList();
+            var habs = scenario.ObjectsIn(colony).Where(o => ColonyCrew.CapacityOf(o) > 0).ToList();
             // A colony without habitats shows no crew section at all.
-            if (beds.Count == 0) return;
-            int crew = beds.Sum(h => h.Crew.Count);
-            int capacity = beds.Sum(h => ColonyCrew.CapacityOf(h));
+            if (habs.Count == 0) return;
+            int crew = habs.Sum(h => h.Crew.Count);
+            int capacity = habs.Sum(h => ColonyCrew.CapacityOf(h));
             GUILayout.Space(4f);
             GUILayout.Label("Crew " + crew + " / " + capacity, HeadingStyle);
             if (crew == 0)
@@ -3173,11 +3173,11 @@ namespace ConstellationColonies
                     + " and use Enter Colony Habitat.");
                 return;
             }
-            foreach (PlacedObjectData h in beds)
+            foreach (PlacedObjectData h in habs)
                 if (h.Crew.Count > 0)
                     GUILayout.Label(ColonyCrew.Title(h) + ": " + string.Join(", ", h.Crew.Select(n => n + " (" + ColonyCrew.TraitAndLevel(n) + ")").ToArray()));
             // The crew window is offered only with two or more habitats.
-            if (beds.Count > 1)
+            if (habs.Count > 1)
             {
                 if (GUILayout.Button(crewWindow ? "Close crew window" : "Move crew..."))
                 {
