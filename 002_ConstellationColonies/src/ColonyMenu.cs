@@ -1165,8 +1165,8 @@ namespace ConstellationColonies
                 cameraColony.Altitude + 2d);
             // The anchor's up axis is turned to the local vertical from the body centre, so the
             // camera orbits upright over the colony.
-            Vector3 up = (Vector3)(pos - body.position).normalized;
-            cameraAnchor.transform.SetPositionAndRotation((Vector3)pos, Quaternion.FromToRotation(Vector3.up, up));
+            Vector3 up = (pos - body.position).normalized;
+            cameraAnchor.transform.SetPositionAndRotation(pos, Quaternion.FromToRotation(Vector3.up, up));
         }
 
         private void AimCameraAt(ColonyData c)
