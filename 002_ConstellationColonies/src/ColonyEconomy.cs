@@ -19,7 +19,7 @@ namespace ConstellationColonies
         private const double MinElapsed = 1.0;
 
         // Shortest step a gap is run in, and the seconds in a game hour.
-        private const double MaxStepSeconds = 3600.0;
+        private const double SecondsPerHour = 3600.0;
 
         // Most steps a single update runs. If the gap is bigger than that
         // allows, the steps are made longer rather than more numerous.
@@ -163,7 +163,7 @@ namespace ConstellationColonies
 
             // Steps are an hour long, or longer when the gap would need more
             // than MaxSteps of them, which keeps the work bounded.
-            double step = Math.Max(MaxStepSeconds, elapsed / MaxSteps);
+            double step = Math.Max(SecondsPerHour, elapsed / MaxSteps);
 
             // What the last step made, and how long that step was.
             double simulated = 0;
@@ -209,7 +209,7 @@ namespace ConstellationColonies
                 {
                     // Scales the last step's net change to an hour. Example: 50 made over a 1800 s
                     // step gives 100 per hour.
-                    amounts[kv.Key] = kv.Value * MaxStepSeconds / producedFor;
+                    amounts[kv.Key] = kv.Value * SecondsPerHour / producedFor;
                 }
             }
             rates[c.Id] = amounts;
@@ -493,7 +493,7 @@ namespace ConstellationColonies
                                   double sun, HashSet<string> shortOf)
         {
             var net = new Dictionary<string, double>();
-            double hours = dt / MaxStepSeconds;
+            double hours = dt / SecondsPerHour;
             foreach (var e in structures)
             {
                 var def = e.Def;
