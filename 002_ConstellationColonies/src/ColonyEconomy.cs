@@ -356,7 +356,7 @@ namespace ConstellationColonies
             var byCable = new UnionFind();
             var byWire = new UnionFind();
             // Contacts alone, for counting what touches what.
-            var byCarrier = new UnionFind();
+            var byContact = new UnionFind();
             var known = new HashSet<string>(structures.Select(e => e.Obj.Id));
             foreach (var l in scenario.LinksIn(c))
             {
@@ -371,18 +371,18 @@ namespace ConstellationColonies
             {
                 byCable.Join(p.Key, p.Value);
                 byWire.Join(p.Key, p.Value);
-                byCarrier.Join(p.Key, p.Value);
+                byContact.Join(p.Key, p.Value);
             }
-            var byThing = CountByRoot(structures, byCable);
-            var byJoined = CountByRoot(structures, byWire);
-            var byStacked = CountByRoot(structures, byCarrier);
+            var cableCounts = CountByRoot(structures, byCable);
+            var wireCounts = CountByRoot(structures, byWire);
+            var contactCounts = CountByRoot(structures, byContact);
 
             // How many others each structure is in contact with.
             foreach (var e in structures)
             {
                 // The size of the contact group minus the structure itself; a structure touching
                 // nothing gets 0.
-                attached[e.Obj.Id] = byStacked[byCarrier.Find(e.Obj.Id)] - 1;
+                attached[e.Obj.Id] = contactCounts[byContact.Find(e.Obj.Id)] - 1;
             }
 
             var pools = new Dictionary<string, Pool>();
@@ -390,8 +390,8 @@ namespace ConstellationColonies
             foreach (var e in structures)
             {
                 // A structure can be linked by wire, by cable, or both.
-                e.HasCable = byThing[byCable.Find(e.Obj.Id)] > 1;
-                e.HasWire = byJoined[byWire.Find(e.Obj.Id)] > 1;
+                e.HasCable = cableCounts[byCable.Find(e.Obj.Id)] > 1;
+                e.HasWire = wireCounts[byWire.Find(e.Obj.Id)] > 1;
 
                 // Resources carried by wire pool over wire links, the rest
                 // over cable links.
