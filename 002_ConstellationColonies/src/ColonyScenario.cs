@@ -375,9 +375,9 @@ namespace ConstellationColonies
         /// </summary>
         public PlacedObjectData CreateSupplyCache(ColonyData colony, ColonyResourceStore source, bool spawn)
         {
-            StructureDefinition shell = StructureRegistry.All.FirstOrDefault(s => s.StartingSupplies);
+            StructureDefinition cacheDef = StructureRegistry.All.FirstOrDefault(s => s.StartingSupplies);
             CelestialBody body = FlightGlobals.fetch != null ? FlightGlobals.GetBodyByName(colony.Body) : null;
-            if (shell == null || body == null)
+            if (cacheDef == null || body == null)
             {
                 Debug.LogWarning("[ConstellationColonies] No structure with startingSupplies = true; "
                     + colony.Name + " gets no Supply Cache.");
@@ -390,21 +390,21 @@ namespace ConstellationColonies
             ColonyRules.Offset(body, colony.Latitude, colony.Longitude, 180.0,
                 System.Math.Min(25.0, colony.Radius * 0.4), out lat, out lon);
 
-            string shape = ColonyObjectFactory.StructureShape(shell);
+            string shape = ColonyObjectFactory.StructureShape(cacheDef);
             var cache = new PlacedObjectData
             {
                 ColonyId = colony.Id, Shape = shape, Body = colony.Body,
                 Latitude = lat, Longitude = lon,
                 Altitude = colony.Altitude + ColonyObjectFactory.HalfHeight(shape, 1f),
                 Size = 1f, Color = Color.white,
-                ModelScale = shell.EffectiveScale, NeedsGrounding = true
+                ModelScale = cacheDef.EffectiveScale, NeedsGrounding = true
             };
 
             // Capacities first, so the resources below have room to go into.
             var placed = new List<PlacedObjectData> { cache };
             // Capacities are applied to the new cache and to every existing building with a known
             // structure definition. Only these can receive the carried amounts.
-            ColonyEconomy.ApplyCapacities(cache, shell);
+            ColonyEconomy.ApplyCapacities(cache, cacheDef);
             foreach (PlacedObjectData existing in ObjectsIn(colony))
             {
                 StructureDefinition def = ColonyObjectFactory.StructureFor(existing.Shape);
@@ -422,10 +422,10 @@ namespace ConstellationColonies
                 foreach (PlacedObjectData store in placed)
                 {
                     if (remaining <= 0) break;
-                    ResourceStock mine = store.Resources.Get(kv.Key);
-                    if (mine == null) continue;
-                    double moved = System.Math.Min(remaining, mine.Free);
-                    mine.Amount += moved;
+                    ResourceStock stock = store.Resources.Get(kv.Key);
+                    if (stock == null) continue;
+                    double moved = System.Math.Min(remaining, stock.Free);
+                    stock.Amount += moved;
                     remaining -= moved;
                 }
             }
