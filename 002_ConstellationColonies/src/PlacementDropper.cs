@@ -22,7 +22,7 @@ namespace ConstellationColonies
       /// Only layer 15 is hit by the cursor ray, which is the layer the ghost, the markers and the
       /// zone rings are put on.
       /// </summary>
-      const int LocalSceneryMask = 1 << 15;
+      const int LocalSceneryMask = 1 << ColonyObjectFactory.LocalSceneryLayer;
       const float MaxRayDistance = 5000f;
       const float NodeShowRadius = 30f;
       const float NodeSnapPixels = 32f;
@@ -479,7 +479,7 @@ namespace ConstellationColonies
         // The collider is removed at once so the marker, which is on layer 15, never catches the
         // scenery ray.
         Object.DestroyImmediate(marker.GetComponent<Collider>());
-        marker.layer = 15;
+        marker.layer = ColonyObjectFactory.LocalSceneryLayer;
 
         var renderer = marker.GetComponent<Renderer>();
         renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -544,7 +544,7 @@ namespace ConstellationColonies
           Object.Destroy(ghost.GetComponent<Collider>());
         }
         ghost.name = "ConstellationColonies_DropperGhost";
-        ghost.layer = 15;
+        ghost.layer = ColonyObjectFactory.LocalSceneryLayer;
 
         if (ghostMaterial == null)
         {
