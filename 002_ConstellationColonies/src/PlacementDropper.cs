@@ -395,13 +395,13 @@ namespace ConstellationColonies
         out Vector3d centre,
         out Vector3 forward)
       {
-        var back = target.Part.Instance.transform;
-        var up = (back.position - (Vector3)body.position).normalized;
+        var partTransform = target.Part.Instance.transform;
+        var up = (partTransform.position - (Vector3)body.position).normalized;
 
-        var axis = Vector3.ProjectOnPlane(back.forward, up);
+        var axis = Vector3.ProjectOnPlane(partTransform.forward, up);
         if (axis.sqrMagnitude < 0.000001f)
         {
-          axis = Vector3.ProjectOnPlane(back.up, up);
+          axis = Vector3.ProjectOnPlane(partTransform.up, up);
         }
         forward = Quaternion.AngleAxis(heading, (Vector3)up) * axis.normalized;
         var rotation = Quaternion.LookRotation(forward, (Vector3)up) * tilt;
