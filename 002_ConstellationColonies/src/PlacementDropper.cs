@@ -250,9 +250,9 @@ namespace ConstellationColonies
         {
           axis = Vector3.ProjectOnPlane(transform.up, up);
         }
-        forward = Quaternion.AngleAxis(heading, (Vector3)up) * axis.normalized;
+        forward = Quaternion.AngleAxis(heading, up) * axis.normalized;
 
-        var rotation = Quaternion.LookRotation(forward, (Vector3)up) * tilt;
+        var rotation = Quaternion.LookRotation(forward, up) * tilt;
         var faceNormal = transform.rotation * localNormal;
         // Pushes out by the target's half extent plus the new part's half extent along the face
         // normal, so the two surfaces touch.
@@ -403,8 +403,8 @@ namespace ConstellationColonies
         {
           axis = Vector3.ProjectOnPlane(partTransform.up, up);
         }
-        forward = Quaternion.AngleAxis(heading, (Vector3)up) * axis.normalized;
-        var rotation = Quaternion.LookRotation(forward, (Vector3)up) * tilt;
+        forward = Quaternion.AngleAxis(heading, up) * axis.normalized;
+        var rotation = Quaternion.LookRotation(forward, up) * tilt;
 
         //pick our node whose outward direction most opposes the chosen one
         SnapNode own = null;
@@ -507,7 +507,7 @@ namespace ConstellationColonies
         var snapped = origin + (Vector3d)(east * x + north * y + up * Vector3.Dot(vector, up));
 
         // Heading rounds to the nearest 90 degrees, so 130 becomes 90.
-        forward = Quaternion.AngleAxis(Mathf.Round(heading / 90f) * 90f, (Vector3)up) * north;
+        forward = Quaternion.AngleAxis(Mathf.Round(heading / 90f) * 90f, up) * north;
 
         var castUp = (Vector3)(snapped - body.position).normalized;
         RaycastHit hit;
