@@ -495,8 +495,7 @@ namespace ConstellationColonies
       {
         var origin = body.GetWorldSurfacePosition(colony.Latitude, colony.Longitude, colony.Altitude);
 
-        Vector3d away = origin - body.position;
-        var up = (Vector3)away.normalized;
+        var up = (Vector3)(origin - body.position).normalized;
         var north = ColonyObjectFactory.NorthAt(body, colony.Latitude, colony.Longitude, colony.Altitude, up);
         var east = Vector3.Cross(up, north);
 
