@@ -80,10 +80,10 @@ namespace ConstellationColonies
             // Otherwise an Animation would start its default clip once the clone is activated.
             foreach (Animation an in clone.GetComponentsInChildren<Animation>(true)) an.playAutomatically = false;
 
-            SetLayer(clone.transform, 15);
+            SetLayer(clone.transform, ColonyObjectFactory.LocalSceneryLayer);
 
             GameObject root = new GameObject("ConstellationColonies_Structure_" + def.Name);
-            root.layer = 15;
+            root.layer = ColonyObjectFactory.LocalSceneryLayer;
             // With worldPositionStays false, the clone's local values carry over unchanged; they
             // are then set explicitly.
             clone.transform.SetParent(root.transform, false);
