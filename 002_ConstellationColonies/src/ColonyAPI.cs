@@ -144,8 +144,8 @@ namespace ConstellationColonies
         /// <summary>Whether a building's definition carries a structure tag.</summary>
         public static bool HasTag(PlacedObjectData building, string tag)
         {
-            var state = DefinitionOf(building);
-            return state != null && state.HasTag(tag);
+            var def = DefinitionOf(building);
+            return def != null && def.HasTag(tag);
         }
 
         /// <summary>A building's efficiency, or -1 if it has no state.</summary>
@@ -298,8 +298,8 @@ namespace ConstellationColonies
         /// </summary>
         public static string TryPay(ColonyData c, IDictionary<string, double> resources, double funds, TransactionReasons reason)
         {
-            string reason2 = Shortfall(c, resources, funds);
-            if (reason2 != null) return reason2;
+            string shortfall = Shortfall(c, resources, funds);
+            if (shortfall != null) return shortfall;
             // Shortfall returns null under the cheat, so this return keeps funds from being
             // charged then.
             if (ColonyCheats.InfiniteResources) return null;   // the sandbox cheat
