@@ -99,21 +99,21 @@ namespace ConstellationColonies
 
             // measure the visible meshes, centre the clone on the root's origin,
             // record the size, optional collider.
-            Bounds b2 = new Bounds(Vector3.zero, Vector3.zero); bool have = false;
+            Bounds bounds = new Bounds(Vector3.zero, Vector3.zero); bool have = false;
             // Inactive objects, disabled renderers, and anything that isn't a mesh or skinned mesh
             // renderer are left out of the size.
             foreach (Renderer r in clone.GetComponentsInChildren<Renderer>(false))
             {
                 if (!r.enabled) continue;
                 if (!(r is MeshRenderer) && !(r is SkinnedMeshRenderer)) continue;
-                if (!have) { b2 = r.bounds; have = true; } else b2.Encapsulate(r.bounds);
+                if (!have) { bounds = r.bounds; have = true; } else bounds.Encapsulate(r.bounds);
             }
-            Vector3 size = have ? b2.size : Vector3.one;
+            Vector3 size = have ? bounds.size : Vector3.one;
             // Each axis is at least 0.1; with no renderer the size is 1 x 1 x 1.
             size = new Vector3(Mathf.Max(0.1f, size.x), Mathf.Max(0.1f, size.y), Mathf.Max(0.1f, size.z));
             // Renderer bounds are in world space. Subtracting the offset puts the mesh centre on
             // root's origin, e.g. a centre 3 above the root moves the clone down 3.
-            if (have) clone.transform.localPosition -= (b2.center - root.transform.position);
+            if (have) clone.transform.localPosition -= (bounds.center - root.transform.position);
             sizes[def.Name] = size;
 
             // The box fits the measured size and is centred on the origin, matching the re-centred
