@@ -316,9 +316,9 @@ namespace ConstellationColonies
                     // cy >= 0 keeps only the upper half of the 10–13 ring, since y grows upward.
                     bool dish = cy >= 0 && r2 <= 13 * 13 && r2 >= 10 * 10;
                     bool stem = gx >= 16.5f && gx <= 21.5f && gy >= 10 && gy <= 16;
-                    bool plus = (x - half) * (x - half) + (y - half) * (y - half) <= half * half;
+                    bool inDisc = (x - half) * (x - half) + (y - half) * (y - half) <= half * half;
                     Color px = clear;
-                    if (bg.a > 0 && plus) px = bg;
+                    if (bg.a > 0 && inDisc) px = bg;
                     if (bar || dish || stem) px = fg;
                     t.SetPixel(x, y, px);
                 }
