@@ -351,7 +351,7 @@ namespace ConstellationColonies
             var surface = body.GetWorldSurfacePosition(building.Latitude, building.Longitude, building.Altitude);
             var up = (Vector3)(surface - body.position).normalized;
             var north = ColonyObjectFactory.NorthAt(body, building.Latitude, building.Longitude, building.Altitude, up);
-            position = (Vector3)surface;
+            position = surface;
             // Applied right to left: tilt in the building's own frame, then face north, then turn
             // by heading about up.
             rotation = Quaternion.AngleAxis(building.Heading, up) * Quaternion.LookRotation(north, up) * ColonyObjectFactory.Tilt(building.Pitch, building.Roll);

@@ -349,7 +349,7 @@ namespace ConstellationColonies
             // goes south and the result is flipped.
             double dlat = lat < 89.9 ? lat + 0.01 : lat - 0.01;
             Vector3d north = body.GetWorldSurfacePosition(dlat, lon, alt) - pos;
-            Vector3 n = Vector3.ProjectOnPlane((Vector3)north, up);
+            Vector3 n = Vector3.ProjectOnPlane(north, up);
             if (lat >= 89.9)
             {
                 n = -n;
