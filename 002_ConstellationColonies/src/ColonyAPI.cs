@@ -18,7 +18,7 @@ namespace ConstellationColonies
         public static int ApiVersion { get { return 1; } }
 
         /// <summary>The core version this build belongs to.</summary>
-        public static string CoreVersion { get { return "0.28.1"; } }
+        public static string CoreVersion { get { return AddonRegistry.CoreVersion; } }
 
         /// <summary>True once colony data for the loaded save is available.</summary>
         public static bool Ready { get { return ColonyScenario.Instance != null; } }
