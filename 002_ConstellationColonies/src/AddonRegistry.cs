@@ -17,8 +17,8 @@ using System.Linq;
 namespace ConstellationColonies
 {
     /// <summary>
-    /// One entry per GameData folder. The counts and Problems start empty and are filled only by
-    /// AddonRegistry.Validate, which runs once.
+    /// One entry per GameData folder. The counts and Problems start empty. AddonRegistry.Validate
+    /// counts structures, resources and techs once; reskins and some problems are added as the registries load.
     /// </summary>
     public class AddonInfo
     {

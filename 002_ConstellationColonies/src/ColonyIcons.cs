@@ -144,7 +144,7 @@ namespace ConstellationColonies
                 {
                     // An isometric cube, light from the left.
                     float dx = x - 32, dy = y - 44;
-                    // The top is a diamond 22 wide by 11 high, centred at y = 44. The side faces
+                    // The top is a diamond 44 wide by 22 high, centred at y = 44. The side faces
                     // start at its lower edge and run 26 units down. At dx = 0 they span y = 33
                     // down to y = 7; the left face is lighter.
                     float rise = -11 * (1 - Mathf.Abs(dx) / 22);
