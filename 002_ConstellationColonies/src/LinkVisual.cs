@@ -95,7 +95,7 @@ namespace ConstellationColonies
             GameObject go = new GameObject(name);
             // Same layer that GroundBelow casts against. A LineRenderer has no collider, so lines
             // never hit themselves.
-            go.layer = 15;
+            go.layer = ColonyObjectFactory.LocalSceneryLayer;
             // As a child of the body, the line moves and rotates with the planet.
             go.transform.SetParent(body.transform, false);
             go.transform.localPosition = Vector3.zero;
@@ -152,7 +152,7 @@ namespace ConstellationColonies
             // Casts from 60 m above to 60 m below, layer 15 only, ignoring triggers. RaycastAll
             // returns hits unordered, so the nearest is chosen below.
             RaycastHit[] hits = Physics.RaycastAll(p + up * 60f, -up,
-                120f, 1 << 15, QueryTriggerInteraction.Ignore);
+                120f, ColonyPhysics.Layer, QueryTriggerInteraction.Ignore);
             float best = float.MaxValue;
             Vector3 point = Vector3.zero;
             bool found = false;
