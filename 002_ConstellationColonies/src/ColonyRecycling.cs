@@ -206,9 +206,9 @@ namespace ConstellationColonies
 
             // If the colony has no MaterialKits resource, the parts and unknown resources give
             // nothing.
-            if (ColonyResourceRegistry.Get("MaterialKits") != null && bodyKits + unknownKits > 0d)
+            if (ColonyResourceRegistry.Get(ColonyCosts.MaterialKits) != null && bodyKits + unknownKits > 0d)
             {
-                Line kits = line("MaterialKits");
+                Line kits = line(ColonyCosts.MaterialKits);
                 kits.Amount += bodyKits + unknownKits;
                 // This gives text such as "3 parts (7 t)".
                 List<string> from = new List<string> { v.parts.Count + " part" + (v.parts.Count == 1 ? "" : "s") + " (" + bodyTonnes.ToString("0.##") + " t)" };
@@ -226,7 +226,7 @@ namespace ConstellationColonies
             }
             // Amounts of 0.0005 or less are dropped. MaterialKits comes first, then the rest by
             // name.
-            return byRes.Values.Where(l => l.Amount > 0.0005).OrderBy(l => l.Resource == "MaterialKits" ? 0 : 1).ThenBy(l => l.Resource).ToList();
+            return byRes.Values.Where(l => l.Amount > 0.0005).OrderBy(l => l.Resource == ColonyCosts.MaterialKits ? 0 : 1).ThenBy(l => l.Resource).ToList();
         }
 
         /// <summary>How much of a resource the colony's structures could take between them now.</summary>
