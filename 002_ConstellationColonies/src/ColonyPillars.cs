@@ -96,7 +96,7 @@ namespace ConstellationColonies
             // The radius is 6% of the plate size, kept within 0.15 to 0.6. Size 4 gives 0.24, and
             // size 20 gives 0.6.
             float radius = Mathf.Clamp(d.Size * 0.06f, 0.15f, 0.6f);
-            Color topColor = Color.Lerp(d.Color, new Color(Inset, Inset, 0.47f), 0.6f);
+            Color topColor = Color.Lerp(d.Color, new Color(0.45f, 0.45f, 0.47f), 0.6f);
             GameObject holder = null;
 
             for (int i = 0; i < 4; i++)
