@@ -84,9 +84,9 @@ namespace ConstellationColonies
         public static bool IsAnchor(Vessel v)
         {
             ColonyScenario scenario = ColonyScenario.Instance;
-            // The casts make == use Unity's comparison, which also treats destroyed objects as
+            // == here is Unity's comparison, which also treats destroyed objects as
             // null.
-            if ((UnityEngine.Object)v == (UnityEngine.Object)null || (UnityEngine.Object)scenario == (UnityEngine.Object)null)
+            if (v == null || scenario == null)
             {
                 return false;
             }
@@ -168,7 +168,7 @@ namespace ConstellationColonies
          * body's own frame. */
         private static Quaternion UprightRotation(CelestialBody body, double lat, double lon)
         {
-            Vector3 up = (Vector3)body.GetSurfaceNVector(lat, lon);
+            Vector3 up = body.GetSurfaceNVector(lat, lon);
             Quaternion world = Quaternion.FromToRotation(Vector3.up, up);
             // Converts the world rotation into the body's frame, which is the frame rot is saved
             // in.
@@ -180,7 +180,7 @@ namespace ConstellationColonies
             Vessel v = FindVessel(c);
             // The active vessel is not destroyed with Die. In that case, or when nothing is
             // loaded, only the saved entry is removed.
-            if ((UnityEngine.Object)v != (UnityEngine.Object)null && (UnityEngine.Object)v != (UnityEngine.Object)FlightGlobals.ActiveVessel)
+            if (v != null && v != FlightGlobals.ActiveVessel)
             {
                 v.Die();
             }
