@@ -195,14 +195,14 @@ namespace ConstellationColonies
                 return true;
             }
 
-            double lat = body.GetLatitude((Vector3d)from, false);
-            double lon = body.GetLongitude((Vector3d)from, false);
+            double lat = body.GetLatitude(from, false);
+            double lon = body.GetLongitude(from, false);
             double alt = body.TerrainAltitude(lat, lon, false);
             if (body.ocean && alt < 0d)
             {
                 alt = 0d;
             }
-            point = (Vector3)body.GetWorldSurfacePosition(lat, lon, alt);
+            point = body.GetWorldSurfacePosition(lat, lon, alt);
             // This is false when the terrain or sea is at or above the corner.
             return Vector3.Dot(from - point, up) > 0f;
         }

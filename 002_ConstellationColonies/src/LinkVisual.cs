@@ -170,7 +170,7 @@ namespace ConstellationColonies
                 double lat = body.GetLatitude(p), lon = body.GetLongitude(p);
                 double alt = body.TerrainAltitude(lat, lon);
                 if (body.ocean && alt < 0) alt = 0;
-                point = (Vector3)body.GetWorldSurfacePosition(lat, lon, alt);
+                point = body.GetWorldSurfacePosition(lat, lon, alt);
             }
             // The 0.25 lift keeps the line from sinking into the surface.
             return point + up * 0.25f;
