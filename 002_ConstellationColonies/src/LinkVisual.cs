@@ -70,8 +70,7 @@ namespace ConstellationColonies
             LineRenderer lr = existing.GetComponent<LineRenderer>();
             Color c = valid ? Color.Lerp(ColorOf(kind), PreviewColor, 0.3f) : new Color(1f, 0.25f, 0.2f, 0.8f);
             lr.startColor = lr.endColor = c;
-            List<Vector3> pts = GroundPath(body, Bottom(body, from), to);
-            SetPoints(existing.transform, lr, pts);
+            SetPoints(existing.transform, lr, GroundPath(body, Bottom(body, from), to));
             return existing;
         }
 
