@@ -81,10 +81,10 @@ namespace ConstellationColonies
                 Vector3 worldPos = body.scaledBody.transform.position + (Vector3)(local / ScaledSpace.ScaleFactor);
 
                 // Hide icons on the far side of the planet.
-                Vector3 toIcon = cam.transform.position - worldPos;
+                Vector3 toCamera = cam.transform.position - worldPos;
                 // A negative dot between the outward normal and the direction to the camera means
                 // the point faces away.
-                if (Vector3.Dot(((Vector3)local).normalized, toIcon) < 0) continue;
+                if (Vector3.Dot(((Vector3)local).normalized, toCamera) < 0) continue;
 
                 Vector3 screen = cam.WorldToScreenPoint(worldPos);
                 // Points behind the camera project with negative z.
