@@ -63,9 +63,9 @@ namespace ConstellationColonies
 
         static void Inject()
         {
-            foreach (var eBox in FindObjectsOfType<InfiniteElectricity>())
+            foreach (var stockRow in FindObjectsOfType<InfiniteElectricity>())
             {
-                var parent = eBox.transform.parent;
+                var parent = stockRow.transform.parent;
                 // A page that already has the row is skipped, so repeated polls add it only once.
                 if (parent == null || parent.Find(RowName) != null) continue;
 
@@ -73,7 +73,7 @@ namespace ConstellationColonies
                 // stays dormant while it's being set up.
                 var holder = new GameObject("ConstellationColonies_CheatHolder");
                 holder.SetActive(false);
-                var clone = Instantiate(eBox.gameObject, holder.transform, false);
+                var clone = Instantiate(stockRow.gameObject, holder.transform, false);
                 clone.name = RowName;
                 var componentClone = clone.GetComponent<InfiniteElectricity>();
                 var mine = clone.AddComponent<ColonyInfiniteResourcesToggle>();
@@ -90,7 +90,7 @@ namespace ConstellationColonies
 
                 // Now rooted on the page, right after the original row.
                 clone.transform.SetParent(parent, false);
-                clone.transform.SetSiblingIndex(eBox.transform.GetSiblingIndex() + 1);
+                clone.transform.SetSiblingIndex(stockRow.transform.GetSiblingIndex() + 1);
                 Destroy(holder);
                 clone.SetActive(true);
                 // Brings the display in line with the cheat state after activation.
