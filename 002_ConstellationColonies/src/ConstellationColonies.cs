@@ -96,7 +96,7 @@ namespace ConstellationColonies
                 return false;
             }
             // Squared distances are compared, so 0.20 becomes 0.04.
-            float joined = JoinDistance * JoinDistance;
+            float joinSqr = JoinDistance * JoinDistance;
             foreach (PlacedObjectData o in scenario.ObjectsIn(c))
             {
                 // The owner's own nodes never count. An object with no instance has no transform
@@ -115,7 +115,7 @@ namespace ConstellationColonies
                 }
                 foreach (SnapNode n in For(o.Shape, o.Size))
                 {
-                    if ((WorldPosition(o, n) - point).sqrMagnitude < joined)
+                    if ((WorldPosition(o, n) - point).sqrMagnitude < joinSqr)
                     {
                         return true;
                     }
