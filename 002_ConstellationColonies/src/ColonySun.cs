@@ -82,12 +82,12 @@ namespace ConstellationColonies
         /// For each colony id, the resources it was short of at the last check. Held in memory
         /// only.
         /// </summary>
-        static readonly Dictionary<string, HashSet<string>> shortNow = new Dictionary<string, HashSet<string>>();
+        static readonly Dictionary<string, HashSet<string>> shortLastCheck = new Dictionary<string, HashSet<string>>();
 
         public static void Check(ColonyData c, HashSet<string> shortOf)
         {
             HashSet<string> was;
-            if (!shortNow.TryGetValue(c.Id, out was)) { was = new HashSet<string>(); shortNow[c.Id] = was; }
+            if (!shortLastCheck.TryGetValue(c.Id, out was)) { was = new HashSet<string>(); shortLastCheck[c.Id] = was; }
 
             foreach (string res in shortOf)
             {
