@@ -22,7 +22,7 @@ namespace ConstellationColonies
             }
 
             var go = new GameObject("ConstellationColonies_Zone_" + c.Id);
-            go.layer = 15;
+            go.layer = ColonyObjectFactory.LocalSceneryLayer;
             // Parented to the body with local points, so the ring moves and turns with the planet.
             go.transform.SetParent(body.transform, false);
             go.transform.localPosition = Vector3.zero;
