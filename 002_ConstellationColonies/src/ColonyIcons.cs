@@ -266,7 +266,7 @@ namespace ConstellationColonies
                 case "vessels":
                     // A rocket with fins.
                     return Box(x, y, 16, 10, 24, 28) || (y > 28 && Mathf.Abs(x - 20) <= (36 - y) * 0.5f)
-                        || (Box(x, y, 10, 6, 16, 14) && x - 10 >= (y - 6) * 0) && y <= 6 + (x - 10) * 1.3f
+                        || Box(x, y, 10, 6, 16, 14) && y <= 6 + (x - 10) * 1.3f
                         || Box(x, y, 24, 6, 30, 14) && y <= 6 + (30 - x) * 1.3f
                         || Box(x, y, 18, 3, 22, 9);
                 case "tech":
@@ -287,7 +287,7 @@ namespace ConstellationColonies
                     return Seg(x, y, 7, 5, 24, 25, 4.5f) || Seg(x, y, 15, 32, 33, 17, 8f);
                 case "found":
                     return Box(x, y, 8, 3, 11, 36)
-                        || (Box(x, y, 11, 21, 33, 35) && y >= 21 + (x - 11) * 0 && y <= 35);
+                        || Box(x, y, 11, 21, 33, 35);
             }
             // Any key not listed above draws a centred disc of radius 12.
             return Disc(x, y, 20, 20, 12);
